@@ -1,0 +1,7 @@
+namespace Caltafen
+{
+    /// <summary>
+    /// Kinds of IChild.
+    /// </summary>
+    public enum childTypes { Text, Node, CData }
+}

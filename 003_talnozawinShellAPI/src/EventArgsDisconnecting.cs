@@ -1,0 +1,9 @@
+using System;
+
+namespace talnoza.winShellAPI
+{
+    public class EventArgsDisconnecting:EventArgs
+    {
+        public bool Cancel { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace talnoza.winShellAPI
+{
+    /// <summary>
+    /// Callback for opening a shortcut.
+    /// </summary>
+    public delegate void OpenShortcut();
+}
