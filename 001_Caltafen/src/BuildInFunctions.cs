@@ -462,7 +462,7 @@ namespace Caltafen
             {
                 if (string.IsNullOrWhiteSpace(Path.GetDirectoryName(fileorfullname)))
                 {
-                    fileorfullname = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), Path.GetFileName(fileorfullname));
+                    fileorfullname = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), Path.GetFileName(fileorfullname));
                 }
                 assembly = Assembly.LoadFile(fileorfullname);
             }

@@ -812,7 +812,7 @@ namespace Caltafen
                 var mfname = "";
                 for (var i = 0; i < ns.usings.Count; i++)
                 {
-                    var u = ns.usings[i];
+                    var u = ns.usings.ElementAt(i);
                     if (this.FunctionsMap.ContainsKey(u + "." + fname))
                     {
                         funcFoundCounter++;
@@ -1249,7 +1249,8 @@ namespace Caltafen
         private static ContextBlock _FirstContext;
 
         /// <summary>
-        /// Set only once. Later assignments, including those from other root contexts, are ignored.
+        /// Root context of the run in progress; each run sets its own and gives back the previous
+        /// one when it ends.
         /// </summary>
         public static ContextBlock FirstContext
         {
@@ -1259,8 +1260,7 @@ namespace Caltafen
             }
             set
             {
-                if (_FirstContext == null)
-                    _FirstContext = value;
+                _FirstContext = value;
             }
         }
 

@@ -54,6 +54,10 @@ namespace Caltafen
             this.Init();
         }
 
+        public DKLException(int errorCode, int position, bool fatal, string message) : this(errorCode, position, fatal, message, null)
+        {
+        }
+
         public DKLException(int errorCode, int position, bool fatal, string message, Exception innerEx) : base(message, innerEx)
         {
             this.Init();

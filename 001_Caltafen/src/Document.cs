@@ -53,6 +53,7 @@ namespace Caltafen
 		{
 			Document  res_doc = new Document();
 			Interpreter inter = new Interpreter();
+			ContextBlock prevFirst = ContextBlock.FirstContext;
 			ContextBlock ctx = new ContextBlock();
 			Interpreter.CreateVar(ctx, "&@null", ctx.StoreObject(null));
 			Interpreter.CreateVar(ctx, "&@_document", ctx.StoreObject(this));
@@ -65,12 +66,13 @@ namespace Caltafen
 					Interpreter.CreateVar(ctx, "&@" + varname, ctx.StoreObject(data));
 				}
 			}
-			string elementName = "<dkl-result>";
+			string elementName = "dkl-result";
 			if (this.Root.Meta_Attributes.ContainsKey("dkli/default-root-type"))
 			{
 				elementName = this.Root.Meta_Attributes["dkli/default-root-type"];
 			}
 			List<IChild> Childs = inter.Perform(this.Root, ctx);
+			ContextBlock.FirstContext = prevFirst;
 			if (ctx.ExceptionState && !ctx.IgnoreExceptions)
 			{
 				if (ctx.LastException() != null)
@@ -126,6 +128,7 @@ namespace Caltafen
 		public void CreateRoot(string typeName)
 		{
 			_Root = NewElementTyped(typeName);
+			_Root.Name = typeName;
 		}
 
 		public void CreateRoot(Element element, bool deep)
@@ -158,7 +161,7 @@ namespace Caltafen
 					throw new Exception("No se pudo encontrar el archivo: " + file);
 				}
 			}
-			string added_dir = Path.GetDirectoryName(file);
+			string added_dir = Path.GetDirectoryName(Path.GetFullPath(file));
 			if (!String.IsNullOrWhiteSpace(added_dir))
 			{
 				if (!Paths.Contains(added_dir))

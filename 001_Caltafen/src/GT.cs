@@ -50,9 +50,9 @@ namespace Caltafen
                 Document.Paths.Add(Path.GetDirectoryName(srcFile));
             }
 
-            if (!Document.Paths.Contains(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName)))
+            if (!Document.Paths.Contains(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location)))
             {
-                Document.Paths.Add(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+                Document.Paths.Add(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location));
             }
 
             foreach (string path in GTUtils.KnowedPaths())

@@ -183,7 +183,7 @@ namespace Caltafen
           {
             // A CRLF pair yields one end-of-line token: the extra idx++ swallows the LF, and the
             // token Position is the LF index. A lone CR or LF also gives one token.
-            if (this.Ver_Siguiente(false) == '\n')
+            if (c == '\r' && this.Ver_Siguiente(false) == '\n')
             {
               idx++;
             }

@@ -7,34 +7,6 @@ using System.Text;
 namespace Caltafen
 {
   /// <summary>
-  /// Evento que se lanza antes de establecer el valor de una propiedad
-  /// </summary>
-  public class EventPropertySet : EventArgs
-  {
-    public SourceObject Current { get; set; }
-    public string PropertyName { get; set; }
-    public string PropertyValue { get; set; }
-    public bool Skip { get; set; }
-    public string CodeBase { get; set; }
-    /// <summary>
-    /// When true, Code replaces the whole text built so far instead of being appended; only read
-    /// after AfterPropertySet.
-    /// </summary>
-    public bool flgReplaceCodeBase = false;
-    public string Code { get;set; }
-  }
-
-  public class EventProcessorArgs : EventArgs
-  {
-    public SourceObject Current { get; set; }
-    public bool Skip { get; set; }
-    public string CodeBase { get; set; }
-    public bool flgReplaceCodeBase = false;
-    public string Code { get; set; }
-    public string TemplateFileName { get; set; }
-  }
-
-  /// <summary>
   /// Procesador de plantillas
   /// </summary>
   public class Processor

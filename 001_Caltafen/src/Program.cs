@@ -78,7 +78,7 @@ namespace Caltafen
                 // argument, the first being the source file.
                 if (args.Length < 1)
                 {
-                    string pApp = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "autorun.cml");
+                    string pApp = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "autorun.cml");
                     if (File.Exists(pApp))
                     {
                         args = File.ReadAllLines(pApp);
@@ -98,9 +98,9 @@ namespace Caltafen
                 Print("ID de ejecución: " + Program.settings.Id, false);
                 // Adds the executable's directory to the include search paths once, so repeated
                 // runs in one process add no duplicates.
-                if (!Document.Paths.Contains(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName)))
+                if (!Document.Paths.Contains(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location)))
                 {
-                    Document.Paths.Add(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+                    Document.Paths.Add(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location));
                 }
                 // "_run_settings" is the global id under which the Settings object is handed to
                 // the script.

@@ -97,6 +97,7 @@ namespace Caltafen
             incFile.FullPath = fileName;
             incFile.FileName = file;
             incFile.Line = LineNumber;
+            _LineNumber = 1;
             incFile.Source = FileName;
             // FileName is switched to the file being loaded before parsing, so includes inside it
             // resolve relative to it and errors report it.
@@ -778,7 +779,10 @@ namespace Caltafen
             int ini = 0;
             List<TokenNode> l = quitarEOL(entreSimbolos(Tokens, idx, out start, new TokenNode("(", TypeOfTokens.Operador), new TokenNode(")", TypeOfTokens.Operador)));
             if (l.Count < 1)
+            {
+                idx = start;
                 return;
+            }
 
             var separadores = new List<TokenNode>();
             separadores.Add(new TokenNode(",", TypeOfTokens.Operador));
@@ -1221,6 +1225,7 @@ namespace Caltafen
             }
             else
             {
+                nv._LineNumber = this.LineNumber;
                 nv.LoadFile(f, nc);
             }
             var childs = nv.GetNodes();
