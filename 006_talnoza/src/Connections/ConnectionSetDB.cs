@@ -237,8 +237,8 @@ namespace talnoza.Connections
         #endregion
 
         /// <summary>
-        /// Written by NewEngine with the implementation class name it read, and read back by
-        /// NewAccess to build the matching Access.
+        /// Written by NewEngine with the engine type it resolved, and read back by NewAccess to
+        /// build the matching Access.
         /// </summary>
         private string tmpEngine = "";
 
@@ -850,7 +850,7 @@ namespace talnoza.Connections
             var b = new object[1];
             b[0] = EngineType;
 
-            var E = (Engine)Adapters.AdaptersManager.ImplementationOf(EngineImplement, 
+            var E = (Engine)Adapters.AdaptersManager.ImplementationOf(EngineType, 
                 typeof(Engine).FullName, b);
 
             if (E == null) { setError(15, true); }
@@ -859,7 +859,7 @@ namespace talnoza.Connections
             cnnConfig = Adapters.AdaptersManager.DecryptBase64(cnnConfig);
             E.SetProperties(cnnConfig);
             // Recorded last, so it is set only when an Engine was built and configured.
-            tmpEngine = EngineImplement;
+            tmpEngine = EngineType;
             return E;
         }
 
@@ -891,8 +891,8 @@ namespace talnoza.Connections
                 "AppName='" + Quote(AppName) + "'", loadLevel.LinkedOnly))
                 setError(8, true);
 
-            // Reset before NewEngine, which sets it to the implementation class that the Access
-            // below is created from, so the Access matches the Engine.
+            // Reset before NewEngine, which sets it to the engine type that the Access below is
+            // created from, so the Access matches the Engine.
             tmpEngine = "";
             Engine E = NewEngine(cnnQName);
             Access Ac = (Access)Adapters.AdaptersManager.ImplementationOf(tmpEngine, typeof(Access).FullName, null);

@@ -364,7 +364,7 @@ namespace talnoza.Connections
             }
             if (action.GlobalLog)
             {
-                DeleteFiles(Path.Combine(Paths.Talnoza, "talnoza", "machine", "log"), 3, log);
+                DeleteFiles(Path.Combine(Paths.Talnoza, "machine", "log"), 3, log);
             }
             progressBar1.Value = progressBar1.Maximum; progressBar2.Value = progressBar2.Maximum;
         }
@@ -569,16 +569,16 @@ namespace talnoza.Connections
 
                 Access acc = null;
                 acc = Action.ConnectionSet.NewAccess(qname);
+                if (acc == null)
+                {
+                    log.AddLine(qname + "\tNo se pudo establecer la conexión.");
+                    return false;
+                }
                 ElementsDic dic = ElementsDic.Load(acc.Engine.GetProperties());
                 if (acc.Engine.Name == "MY_SQL")
                     Print = qname + "\t" + dic.Get("Host");
                 else
                     Print = qname;
-                if (acc == null)
-                {
-                    log.AddLine(Print + "\tNo se pudo establecer la conexión.");
-                    return false;
-                }
                 if (!(acc.setDB(acc.Engine.DefaultSchema)))
                 {
                     log.AddLine(Print + "\tNo se pudo seleccionar la base de datos ->" + MsgException(acc));
