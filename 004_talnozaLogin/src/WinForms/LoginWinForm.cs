@@ -5,7 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using talnoza.Connections.Manager;
+using static talnoza.Connections.Manager;
 using talnoza.Services;
 using System.Web;
 using System.Xml.Serialization;
@@ -574,7 +574,7 @@ namespace talnoza.Login.WinForms
             this.tlpContenedor.RowStyles.Add(new System.Windows.Forms.RowStyle());
             this.tlpContenedor.RowStyles.Add(new System.Windows.Forms.RowStyle());
             this.tlpContenedor.RowStyles.Add(new System.Windows.Forms.RowStyle());
-            this.tlpContenedor.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
+            this.tlpContenedor.RowStyles.Add(new System.Windows.Forms.RowStyle());
             this.tlpContenedor.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
             this.tlpContenedor.Size = new System.Drawing.Size(348, 308);
             this.tlpContenedor.TabIndex = 9;

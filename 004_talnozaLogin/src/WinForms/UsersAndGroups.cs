@@ -23,9 +23,9 @@ namespace talnoza.Login.WinForms
             // Filling the group grid raises SelectionChanged, which loads the users of the current
             // group into the other grid.
             LogicAccess.LoadDataGroups(dgvGrupos);
-            // Assumes the group query returned at least one row and three columns; with no groups,
-            // indexing row 0 throws here.
-            dgvGrupos.CurrentCell = dgvGrupos[2, 0];
+            // Places the current cell in column 2 of the first group, when there is one.
+            if (dgvGrupos.RowCount > 0)
+                dgvGrupos.CurrentCell = dgvGrupos[2, 0];
         }
 
         #region GRUPOS
