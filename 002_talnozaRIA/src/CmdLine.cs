@@ -39,7 +39,7 @@ namespace talnoza.RIA {
                         }
 
                         FileRia = Path.GetFileName(s);
-                        PathRiaFile = Path.GetDirectoryName(s);
+                        PathRiaFile = Path.GetDirectoryName(Path.GetFullPath(s));
                         var doc = new System.Xml.XmlDocument();
                         XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
 
@@ -72,7 +72,7 @@ namespace talnoza.RIA {
                             }
                             ConnectionManager.Initialize(
                                     (IDataAccessDriver) Activator.CreateInstance(
-                                        Assembly.LoadFile(AssemblyName).GetType(AssemblyClass)
+                                        Assembly.LoadFile(Path.GetFullPath(AssemblyName)).GetType(AssemblyClass)
                                     )
                                     , s
                                     , true
@@ -109,7 +109,7 @@ namespace talnoza.RIA {
         public string BuildHtml(){
             string appPath = Path.GetExtension(AppStart);
             string html = "";
-            appPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName),"template.htm");
+            appPath = Path.Combine(Path.GetDirectoryName(typeof(CmdLine).Assembly.Location),"template.htm");
             if (!File.Exists(appPath)){
                 throw new Exception("No se localizo el template predeterminado, imposible continuar...");
             }
@@ -156,7 +156,7 @@ namespace talnoza.RIA {
                 WindowSettings ws = talnoza.RIA.WindowSettings.Deserialize(strWinSetting.ToString());
             }
 
-            if (!string.IsNullOrEmpty(strWinSetting) && !string.IsNullOrEmpty(InString)){
+            if (!string.IsNullOrEmpty(strWinSetting)){
                 return new AppContext(InString, strWinSetting);
             }
             return new AppContext(InString); 

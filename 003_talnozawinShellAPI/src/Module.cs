@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using talnoza.DMA.ActiveMemory;
 using talnoza.RIA;
-using talnoza.DMA.API;
 using talnoza.Services;
 
 namespace talnoza.winShellAPI

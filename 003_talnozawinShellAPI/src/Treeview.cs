@@ -53,7 +53,7 @@ namespace talnoza.winShellAPI
             get { return _NodeTypes; }
         }
 
-        private Parameters _FixedParameters;
+        private Parameters _FixedParameters = new Parameters();
         public Parameters FixedParameters { get { return _FixedParameters; } }
         public int UnknowNodeImage { get; set; }
         public int UnknowNodeSelectedImage { get; set; }

@@ -246,13 +246,13 @@ namespace talnoza.winShellAPI
 
                 case ResultParseModes.Parse:
                     var rcp=new Record();
-                    DataServices.ParseJSON(rslt.Data,rcp);
+                    DataServices.ParseJSON(Convert.ToString(rslt.Data),rcp);
                     return rcp;
 
                 case ResultParseModes.ParseAndSetRecordParam:
                     // This mode merges the response fields into the record passed in and returns
                     // that same object.
-                    DataServices.ParseJSON(rslt.Data,data);
+                    DataServices.ParseJSON(Convert.ToString(rslt.Data),data);
                     return data;
             }
 
@@ -448,10 +448,7 @@ namespace talnoza.winShellAPI
                             // The record carries sys_pk, the hard-delete flag, the confirm flag
                             // and the entity name as fields for the service.
                             var r=new Record("sys_pk",sys_pk, "hard", fisico, "confirm", confirm, "entity", this.EntityName);
-                            // The custom delete looks up an action keyed by the delete service's
-                            // Name, so Actions must contain that key; if it does not, nothing is
-                            // deleted but true is still returned.
-                            this.DoAction(this.InvokerInfo.DeleteService.Name, r);
+                            this.Exec(this.InvokerInfo.DeleteService, r);
                             break;
                         case CRUDDefaultActionMode.UseDefaultAction:
                             this.ServiceProvider.Delete(this.EntityName,sys_pk,fisico);
