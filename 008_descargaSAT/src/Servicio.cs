@@ -36,6 +36,17 @@ namespace descargaSAT
             public static string Verificacion = "https://retendescargamasivasolicitud.clouda.sat.gob.mx/VerificaSolicitudDescargaService.svc";
             public static string Descarga = "https://retendescargamasiva.clouda.sat.gob.mx/DescargaMasivaService.svc";
         }
+        // La variable de entorno DESCARGASAT_SAT_URL (p. ej. http://127.0.0.1:8089) lleva los servicios a otro servidor:
+        // https://servidor/ruta pasa a ser http://127.0.0.1:8089/servidor/ruta.
+        static Servicio()
+        {
+            string sat = Environment.GetEnvironmentVariable("DESCARGASAT_SAT_URL");
+            if (string.IsNullOrWhiteSpace(sat)) return;
+            foreach (Type t in new Type[] { typeof(URL_CFDI), typeof(URL_CR) })
+                foreach (System.Reflection.FieldInfo f in t.GetFields())
+                    f.SetValue(null, ((string)f.GetValue(null)).Replace("https://", sat.TrimEnd('/') + "/"));
+        }
+
         // Pausa (en milisegundos) entre llamadas sucesivas al motor descargasat.dkl.
         // Se respeta también entre descargas de paquetes. 0 = sin pausa.
         public static int PausaEntreLlamadasMs = 0;

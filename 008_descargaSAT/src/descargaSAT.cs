@@ -102,7 +102,7 @@ namespace descargaSAT
             if (ic.TodosLosCampos.ContainsKey("E")) props["email"] = ic.TodosLosCampos["E"]; else props["email"] = "";
             if(ic.RFC.Length==12) File.WriteAllText(Path.Combine(destino, "e.firma.jsn"), DesktopServices.JSONSerialize(props));
 
-            return new Contribuyente(ic.RFC);
+            return new Contribuyente(ic.RFC.Trim());
         }
 
         #region miembros y propiedades
@@ -215,7 +215,7 @@ namespace descargaSAT
         {
             if (!dic.ContainsKey(fieldName)) return defValue;
             if (dic[fieldName] == null) return defValue;
-            if (typeof(T) == typeof(DateTime?)) return Convert.ToDateTime(dic[fieldName]);
+            if (typeof(T) == typeof(DateTime?)) { DateTime d = Convert.ToDateTime(dic[fieldName]); return d.Kind == DateTimeKind.Utc ? d.ToLocalTime() : d; }
             if (typeof(T) == typeof(int)) return Convert.ToInt32(dic[fieldName]);
             if (typeof(T) == typeof(bool)) return Convert.ToBoolean(dic[fieldName]);
             return (T)dic[fieldName];
@@ -340,7 +340,7 @@ namespace descargaSAT
 
             Descarga.RespuestaDescargaMasivaTerceros r = Servicio.DescargarPaquete(cert, RFC, Servicio.TipoDocumento, id, Path.Combine(Directorio, id + ".zip"));
             if (r.CodEstatus != "5000")
-                throw new Exception(r.CodEstatus + " " + r.Mensaje);
+                throw new Exception(r.CodEstatus + " - " + r.Mensaje);
         }
 
         public void VerificarSolicitud(string id, TipoSolicitud tipo)
