@@ -448,7 +448,7 @@ public sealed partial class FormTablero : Form
         if (_corriaAntes && !corre)
         {
             // Only alerts that are new since the last calculation are shown.
-            Notificador.Alertas(await Task.Run(() => Alertas.Nuevas(Alertas.Calcular())));
+            Notificador.Alertas(await Task.Run(() => Alertas.Nuevas(Alertas.Calcular())), false);
             await Evento("recargar", null);
         }
         // A run started outside this window, by the scheduled task, is also seen here and gives
@@ -1184,7 +1184,7 @@ public sealed partial class FormTablero : Form
         var archivo = Path.GetFullPath(ruta);
         // A trailing separator is added so a sibling folder whose name starts the same way is not
         // accepted.
-        if (!archivo.StartsWith(raiz.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) || !File.Exists(archivo))
+        if (!archivo.StartsWith(raiz.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(archivo))
             throw new FileNotFoundException("El archivo no está en la carpeta de reportes.");
         return archivo;
     }

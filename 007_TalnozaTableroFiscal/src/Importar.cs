@@ -55,9 +55,9 @@ public static class Importar
         }
         if (!Directory.Exists(ruta)) throw new FileNotFoundException("No existe la carpeta o el archivo: " + ruta);
 
-        // Trailing backslash keeps a sibling folder whose name starts with the same text as the
+        // Trailing separator keeps a sibling folder whose name starts with the same text as the
         // working folder from being skipped.
-        var baseDir = Path.GetFullPath(raiz).TrimEnd('\\') + "\\";
+        var baseDir = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var f in Directory.EnumerateFiles(ruta, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
         {
             // no leer de nuevo lo que ya está en la carpeta de trabajo

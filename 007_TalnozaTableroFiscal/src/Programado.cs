@@ -62,6 +62,9 @@ internal static class Programado {
         // of the scheduled run.
         if (_ui) return;
         _ui = true;
+        // La corrida programada no tiene ciclo de mensajes: las tareas que espera después de un aviso
+        // no deben continuar en el contexto de WinForms (en Mono el globo crea una forma y lo instala).
+        WindowsFormsSynchronizationContext.AutoInstall = false;
         ApplicationConfiguration.Initialize();
     }
 
