@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using talnoza.Tests;
 using Xunit;
 
 namespace talnoza.API.WinForms.Tests

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using talnoza.Data.DataModel.AccessDriver;
 using talnoza.Services;
+using talnoza.Tests;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -45,7 +46,7 @@ namespace talnoza.Login.Tests
                 Ui.SetText(login, "txtUser", "admin");
                 Ui.SetText(login, "txtPwd", "mala");
                 Ui.Click(login, "btnOk");
-                Assert.Contains("Usuario o contraseña incorrectos", Ui.TakeMessage(login));
+                Assert.Contains("Usuario o contraseña incorrectos", Ui.DismissMessage(login));
                 Assert.Contains(login, Ui.OpenForms());
                 Assert.False(ConnectionManager.Connected);
                 Ui.SetText(login, "txtPwd", "admin");
@@ -174,14 +175,14 @@ namespace talnoza.Login.Tests
                 Ui.SetText(auth, "txtUser", "cajero");
                 Ui.SetText(auth, "txtPwd", "cajero");
                 Ui.Click(auth, "btnOk");
-                Assert.Contains("no tiene asignado el permiso", Ui.TakeMessage(auth));
+                Assert.Contains("no tiene asignado el permiso", Ui.DismissMessage(auth));
                 Ui.SetText(auth, "txtUser", "admin");
                 Ui.SetText(auth, "txtPwd", "otra");
                 Ui.Click(auth, "btnOk");
-                Assert.Contains("incorrectos", Ui.TakeMessage(auth));
+                Assert.Contains("incorrectos", Ui.DismissMessage(auth));
                 Ui.SetText(auth, "txtPwd", "admin");
                 Ui.Click(auth, "btnOk");
-                Assert.Contains("Autorización Otorgada", Ui.TakeMessage(auth));
+                Assert.Contains("Autorización Otorgada", Ui.DismissMessage(auth));
             });
             Assert.True(ok);
             string code = ConnectionManager.CodeBurn;

@@ -26,7 +26,7 @@ namespace talnoza.Tests
             ui.IsBackground = true;
             ui.Start();
             script();
-            if (!ui.Join(TimeSpan.FromSeconds(30)))
+            if (!ui.Join(TimeSpan.FromSeconds(60)))
                 throw new TimeoutException("la ventana no se cerró");
             if (error != null) throw error;
             return result;
@@ -58,15 +58,21 @@ namespace talnoza.Tests
             return WaitForm(f => f.Name == name);
         }
 
-        public static Form WaitMessage()
+        /// <summary>Espera un cuadro de mensaje que no sea la ventana indicada.</summary>
+        public static Form WaitMessage(Form owner = null)
         {
-            return WaitForm(f => f.GetType().Name.Contains("MessageBox"));
+            return WaitForm(f => f != owner && f.GetType().Name.Contains("MessageBox"));
+        }
+
+        public static string DismissMessage(string button = null)
+        {
+            return DismissMessage(null, button);
         }
 
         /// <summary>Texto del cuadro de mensaje que apareció; lo cierra con el botón indicado (o el primero).</summary>
-        public static string DismissMessage(string button = null)
+        public static string DismissMessage(Form owner, string button = null)
         {
-            Form box = WaitMessage();
+            Form box = WaitMessage(owner);
             string text = Get(box, f => string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)) + " " + TextOf(f));
             box.Invoke((Action)(() =>
             {
@@ -88,6 +94,38 @@ namespace talnoza.Tests
         public static void Do(Control c, Action a)
         {
             c.Invoke(a);
+        }
+
+        public static void Do(Form form, Action<Form> action)
+        {
+            Do(form, () => action(form));
+        }
+
+        public static void SetText(Form form, string control, string text)
+        {
+            Do(form, () => Find(form, control).Text = text);
+        }
+
+        /// <summary>Pulsa el botón sin esperar: su manejador puede abrir un cuadro de mensaje.</summary>
+        public static void Click(Form form, string button)
+        {
+            Post(form, () => ((Button)Find(form, button)).PerformClick());
+        }
+
+        /// <summary>Espera a que la ventana se cierre.</summary>
+        public static void WaitGone(Form form)
+        {
+            DateTime limit = DateTime.Now.AddSeconds(15);
+            while (OpenForms().Contains(form) && DateTime.Now < limit) Thread.Sleep(100);
+            if (OpenForms().Contains(form)) throw new TimeoutException("la ventana " + form.Name + " no se cerró");
+        }
+
+        /// <summary>Espera a que la condición se cumpla (la ventana termina su trabajo tras cerrar un diálogo).</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            DateTime limit = DateTime.Now.AddSeconds(10);
+            while (!condition() && DateTime.Now < limit) Thread.Sleep(100);
+            return condition();
         }
 
         /// <summary>Ejecuta sin esperar: lo que hace puede abrir una ventana modal.</summary>

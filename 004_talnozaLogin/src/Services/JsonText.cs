@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Data;
-using System.Globalization;
 using System.Text;
 using System.Web.Script.Serialization;
 using talnoza.Data.DataAccess;
@@ -21,96 +19,8 @@ namespace talnoza.Services
         internal static string Write(object value)
         {
             StringBuilder sb = new StringBuilder();
-            Write(sb, value);
+            ActionResult.WriteJson(sb, value, v => v is Entity ? ToDictionary((Entity)v) : v);
             return sb.ToString();
-        }
-
-        internal static void Write(StringBuilder sb, object value)
-        {
-            if (value == null || value == DBNull.Value) { sb.Append("null"); return; }
-            if (value is string || value is char || value is Guid) { WriteString(sb, value.ToString()); return; }
-            if (value is bool) { sb.Append((bool)value ? "true" : "false"); return; }
-            if (value is DateTime) { WriteString(sb, ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)); return; }
-            if (value is Enum) { WriteString(sb, value.ToString()); return; }
-            if (value is int || value is long || value is short || value is byte || value is sbyte || value is uint
-                || value is ulong || value is ushort || value is decimal || value is double || value is float)
-            {
-                sb.Append(((IFormattable)value).ToString(null, CultureInfo.InvariantCulture)); return;
-            }
-            Entity entity = value as Entity;
-            if (entity != null) { Write(sb, ToDictionary(entity)); return; }
-            DataTable table = value as DataTable;
-            if (table != null)
-            {
-                sb.Append('[');
-                for (int r = 0; r < table.Rows.Count; r++)
-                {
-                    if (r > 0) sb.Append(',');
-                    Write(sb, Row(table.Rows[r]));
-                }
-                sb.Append(']');
-                return;
-            }
-            IDictionary dic = value as IDictionary;
-            if (dic != null)
-            {
-                sb.Append('{');
-                bool first = true;
-                foreach (DictionaryEntry kv in dic)
-                {
-                    if (!first) sb.Append(',');
-                    first = false;
-                    WriteString(sb, Convert.ToString(kv.Key, CultureInfo.InvariantCulture));
-                    sb.Append(':');
-                    Write(sb, kv.Value);
-                }
-                sb.Append('}');
-                return;
-            }
-            IEnumerable list = value as IEnumerable;
-            if (list != null)
-            {
-                sb.Append('[');
-                bool first = true;
-                foreach (object o in list)
-                {
-                    if (!first) sb.Append(',');
-                    first = false;
-                    Write(sb, o);
-                }
-                sb.Append(']');
-                return;
-            }
-            WriteString(sb, Convert.ToString(value, CultureInfo.InvariantCulture));
-        }
-
-        static void WriteString(StringBuilder sb, string s)
-        {
-            sb.Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            sb.Append('"');
-        }
-
-        static Dictionary<string, object> Row(DataRow row)
-        {
-            Dictionary<string, object> d = new Dictionary<string, object>();
-            foreach (DataColumn c in row.Table.Columns)
-                d[c.ColumnName] = row[c];
-            return d;
         }
 
         /// <summary>

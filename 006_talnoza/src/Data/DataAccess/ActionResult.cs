@@ -39,10 +39,12 @@ namespace talnoza.Data.DataAccess
 
         /// <summary>
         /// Escribe un valor como JSON: nulos, texto, números, lógicos, fechas (ISO 8601), tablas (arreglo
-        /// de objetos por fila), diccionarios (objeto) y colecciones (arreglo).
+        /// de objetos por fila), diccionarios (objeto) y colecciones (arreglo). Si se da <paramref name="convert"/>,
+        /// cada valor pasa antes por él (así se escriben valores que no son de esta lista).
         /// </summary>
-        internal static void WriteJson(StringBuilder sb, object value)
+        public static void WriteJson(StringBuilder sb, object value, Func<object, object> convert = null)
         {
+            if (convert != null) value = convert(value);
             if (value == null || value == DBNull.Value) { sb.Append("null"); return; }
             if (value is string || value is char || value is Guid) { WriteString(sb, value.ToString()); return; }
             if (value is bool) { sb.Append((bool)value ? "true" : "false"); return; }
@@ -66,7 +68,7 @@ namespace talnoza.Data.DataAccess
                         if (c > 0) sb.Append(',');
                         WriteString(sb, table.Columns[c].ColumnName);
                         sb.Append(':');
-                        WriteJson(sb, table.Rows[r][c]);
+                        WriteJson(sb, table.Rows[r][c], convert);
                     }
                     sb.Append('}');
                 }
@@ -84,7 +86,7 @@ namespace talnoza.Data.DataAccess
                     first = false;
                     WriteString(sb, Convert.ToString(e.Key, CultureInfo.InvariantCulture));
                     sb.Append(':');
-                    WriteJson(sb, e.Value);
+                    WriteJson(sb, e.Value, convert);
                 }
                 sb.Append('}');
                 return;
@@ -98,7 +100,7 @@ namespace talnoza.Data.DataAccess
                 {
                     if (!first) sb.Append(',');
                     first = false;
-                    WriteJson(sb, o);
+                    WriteJson(sb, o, convert);
                 }
                 sb.Append(']');
                 return;
