@@ -176,6 +176,7 @@ namespace TableroFiscal.Tests
         [Fact]
         public void Programado_corre_la_vuelta_con_prueba_abierta_y_se_detiene_con_prueba_vencida_o_con_candado() => ConRfcEnElEquipo((i, rfc) =>
         {
+            File.WriteAllText(Path.Combine(i.Almacen, rfc, "bitacora.jsonl"), new JsonObject { ["ts"] = DateTime.Now.AddDays(-1).ToString("s"), ["evento"] = "cfdi_cancelado", ["detalle"] = "CCCCCCCC-0000-0000-0000-000000000001" }.ToJsonString() + "\n"); // una alerta nueva: la corrida muestra el globo
             int codigo = i.Correr("--programado");
             // descargaSAT corrió para el RFC, con la prueba de 15 días abierta, y su código es el de la corrida
             var cola = i.Leer("cola.json");
