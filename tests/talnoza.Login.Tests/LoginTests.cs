@@ -66,7 +66,10 @@ namespace talnoza.Login.Tests
         public void L1_Login_http_through_the_server()
         {
             int port = FreePort();
-            Process server = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "talnozaServer.exe"),
+            // started from bin/ as the README starts it
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
+            Process server = Process.Start(new ProcessStartInfo(Path.Combine(root, "bin", "talnozaServer.exe"),
                 "--app " + Db.App + " --port " + port + " --repo \"" + Db.Repo + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true });
             try

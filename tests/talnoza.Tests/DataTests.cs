@@ -84,13 +84,18 @@ namespace talnoza.Tests
                 Assert.False(set.Exist("nope@Ventas"));
                 Assert.Equal(new[] { "MY_SQL" }, set.EngineTypes().ToArray());
 
-                Access acc = set.NewAccess("main@Ventas");
-                Assert.True(acc.Connected);
-                Assert.Equal("MY_SQL", acc.Engine.Name);
-                acc.disconnect();
+                // named queries: "main" from the application's dictionary, "second" from its own
+                foreach (string qn in new[] { "main@Ventas", "second@Ventas" })
+                {
+                    Access a = set.NewAccess(qn);
+                    Assert.Equal("MY_SQL", a.Engine.Name);
+                    a.setDB(repo);
+                    Assert.Contains("Ventas", new Driver(a).Query.datatable("sys_5952B004B36542578302C52C03CD5159", null).Rows.Cast<DataRow>().Select(r => r[0]));
+                    a.disconnect();
+                }
                 // a connection saved without engine takes the engine of its application's dictionary
                 set.AddConnection("Ventas", "noengine", false, "", TestEnv.Settings(data), "");
-                acc = set.NewAccess("noengine@Ventas");
+                Access acc = set.NewAccess("noengine@Ventas");
                 Assert.True(acc.Connected);
                 acc.disconnect();
                 set.DelConnection("noengine@Ventas");

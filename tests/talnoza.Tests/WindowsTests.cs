@@ -290,16 +290,27 @@ namespace talnoza.Tests
             }
 
             /// <summary>
-            /// GlobalAction.Do opens frmProc on its own thread; the job ends when its finish callback runs.
+            /// GlobalAction.Do opens frmProc on its own thread; the job ends when its finish callback runs
+            /// and the thread leaves its message loop.
             /// </summary>
             public void Run(DataAction action, params string[] qnames)
             {
-                ManualResetEvent done = new ManualResetEvent(false);
+                Thread job = null;
+                bool closed = false;
+                EventHandler exit = (s, e) => closed |= Thread.CurrentThread == job;
                 action.Connections = new List<string>(qnames.Length > 0 ? qnames : QNames);
                 action.ConnectionSet = Set;
-                action.FuncOnFinish = d => done.Set();
-                GlobalAction.Do(action);
-                Assert.True(done.WaitOne(TimeSpan.FromSeconds(60)), "frmProc no terminó");
+                action.FuncOnFinish = d => job = Thread.CurrentThread;
+                Application.ThreadExit += exit;
+                try
+                {
+                    GlobalAction.Do(action);
+                    Assert.True(SpinWait.SpinUntil(() => job != null, TimeSpan.FromSeconds(60)), "frmProc no terminó");
+                    Assert.True(job.Join(TimeSpan.FromSeconds(10)), "frmProc no cerró");
+                }
+                finally { Application.ThreadExit -= exit; }
+                // a loop that never ran (the form already closed) throws on that thread and ends a caller
+                Assert.True(closed, "frmProc no terminó su ciclo de mensajes");
             }
 
             public void Dispose()

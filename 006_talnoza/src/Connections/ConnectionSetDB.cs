@@ -846,9 +846,9 @@ namespace talnoza.Connections
             if (string.IsNullOrEmpty(cnnConfig)) 
                 setError("No se pudo obtener una referencia a las conexiones", true);
 
-            // The engine type is passed as the only constructor argument of the implementation.
+            // The implementation starts with no dictionary file; its dictionary is loaded below.
             var b = new object[1];
-            b[0] = EngineType;
+            b[0] = "";
 
             var E = (Engine)Adapters.AdaptersManager.ImplementationOf(EngineType, 
                 typeof(Engine).FullName, b);
@@ -858,6 +858,14 @@ namespace talnoza.Connections
             // The stored settings are Base64 text and are decoded here before being applied.
             cnnConfig = Adapters.AdaptersManager.DecryptBase64(cnnConfig);
             E.SetProperties(cnnConfig);
+            // As in localConnectionSet: the connection's own dictionary, else the application's for the engine type.
+            string Dic = null;
+            CnnDB Cnn = (CnnDB) Driver.GetEntityObject(nameof(CnnDB));
+            P.add("FkApp", DBApp.sys_pk);
+            if (Driver.Manipulation.load(Cnn, "Fk_App=@FkApp and CnnName=@Cnn", P, loadLevel.WithChildrens))
+                foreach (DicDB D in Cnn.DetalleDic) Dic = Dic ?? D.DicData;
+            if (Dic == null) DictionariesOf(AppName).TryGetValue(EngineType, out Dic);
+            if (!string.IsNullOrEmpty(Dic)) E.SQLdictionary.sqlAddDictionary(Dic);
             // Recorded last, so it is set only when an Engine was built and configured.
             tmpEngine = EngineType;
             return E;

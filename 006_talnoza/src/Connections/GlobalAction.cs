@@ -20,7 +20,6 @@ namespace talnoza.Connections
             if (data is DataAction)
             {
                 frmProc fp = new frmProc((DataAction)data);
-                fp.Show();
                 System.Windows.Forms.Application.Run(fp);
             }
         }

@@ -51,7 +51,8 @@ namespace talnoza.Data.DataAccess
         }
 
         /// <summary>
-        /// Agrega las consultas de un archivo de diccionario; las de igual id se reemplazan.
+        /// Agrega las consultas de un archivo de diccionario, o del texto XML de uno (el que guarda DicDB);
+        /// las de igual id se reemplazan.
         /// </summary>
         /// <returns>false si el archivo no se pudo leer.</returns>
         public bool sqlAddDictionary(string file)
@@ -59,7 +60,7 @@ namespace talnoza.Data.DataAccess
             try
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(file);
+                if (file.TrimStart().StartsWith("<")) doc.LoadXml(file); else doc.Load(file);
                 foreach (XmlNode node in doc.DocumentElement.SelectNodes("query"))
                 {
                     XmlAttribute id = node.Attributes["id"];
