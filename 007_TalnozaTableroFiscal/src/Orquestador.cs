@@ -298,13 +298,9 @@ public sealed class Orquestador
             && (_o.SoloRfc == null || _o.SoloRfc.Equals(it.Rfc, StringComparison.OrdinalIgnoreCase)))
             prio = prio.Union(_o.Priorizar.Split(',', StringSplitOptions.RemoveEmptyEntries)).ToList();
         if (prio.Count > 0) args.Add("priorizar=" + string.Join(",", prio));
-        // descargaSAT anota sus eventos en la bitácora del RFC, no en su salida: se siguen ahí mientras corre
-        using var finVuelta = new CancellationTokenSource();
-        Task eventos = SeguirBitacoraAsync(it, finVuelta.Token);
         SalidaProceso r = await Procesos.EjecutarAsync(_o.DescargaSat, args,
-            directorio: Path.GetDirectoryName(_o.DescargaSat), tiempoMaximo: _o.TiempoVuelta, ct: ct);
-        finVuelta.Cancel();
-        await eventos;
+            directorio: Path.GetDirectoryName(_o.DescargaSat), tiempoMaximo: _o.TiempoVuelta,
+            onSalida: l => DetalleVuelta(it, l), ct: ct);
         string mensaje = "";
         // The message is taken from the last line of the JSON output that has a "mensaje" field.
         // Non-JSON lines are skipped.
@@ -359,35 +355,6 @@ public sealed class Orquestador
             if (rastro != null) Actualizar(it, it.Estado, detalle: rastro);
         }
         catch { }
-    }
-
-    /// <summary>Cada renglón nuevo de la bitácora del RFC va a DetalleVuelta, hasta que <paramref name="fin"/> se cancela.</summary>
-    private async Task SeguirBitacoraAsync(ItemCola it, CancellationToken fin)
-    {
-        string ruta = Path.Combine(_o.Almacen, it.Rfc, "bitacora.jsonl");
-        long pos = File.Exists(ruta) ? new FileInfo(ruta).Length : 0;
-        while (true)
-        {
-            bool ultima = fin.IsCancellationRequested;
-            try
-            {
-                using var fs = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                if (fs.Length < pos) pos = 0;   // la bitácora se rotó
-                fs.Seek(pos, SeekOrigin.Begin);
-                var nuevo = new byte[fs.Length - pos];
-                int n = fs.Read(nuevo, 0, nuevo.Length);
-                // sólo renglones completos; el último puede ir a medias
-                int corte = Array.LastIndexOf(nuevo, (byte)'\n', Math.Max(0, n - 1));
-                if (n > 0 && corte >= 0)
-                {
-                    pos += corte + 1;
-                    foreach (var l in System.Text.Encoding.UTF8.GetString(nuevo, 0, corte).Split('\n')) DetalleVuelta(it, l);
-                }
-            }
-            catch { }
-            if (ultima) return;
-            try { await Task.Delay(500, fin); } catch (OperationCanceledException) { }
-        }
     }
 
     private async Task ExtraerMesesAsync(ItemCola it, CancellationToken ct)

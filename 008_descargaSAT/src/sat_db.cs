@@ -240,8 +240,9 @@ namespace descargaSAT
                 }
                 if (!string.IsNullOrEmpty(detalle)) b.Append(",\"detalle\":").Append(Json.Cadena(Vuelta.Limpio(detalle)));
                 b.Append("}");
-                // Each event is one JSON object on its own line; any failure is ignored so logging
-                // never stops the run.
+                // Each event is one JSON object on its own line, on the output (TableroFiscal follows it)
+                // and in the log; any failure is ignored so logging never stops the run.
+                Console.WriteLine(b.ToString());
                 File.AppendAllText(_ruta, b.ToString() + "\n", new UTF8Encoding(false));
             }
             catch (Exception) {}

@@ -1,7 +1,7 @@
 // Stand-in for the SAT's "descarga masiva" SOAP web services (Autenticacion, SolicitaDescarga,
 // VerificaSolicitudDescarga and Descargar), which can't be reached from here. It serves them on
 // 127.0.0.1 from a folder of CFDI and retenciones XML files:
-//   SatStandIn.exe --datos=FOLDER [--puerto=N] [--listo=SECONDS] [--tope=N] [--por-paquete=N] [--folios-dia=N]
+//   SatStandIn.exe --datos=FOLDER [--puerto=N] [--listo=SECONDS] [--tope=N] [--folios-dia=N]
 // It prints "http://127.0.0.1:PORT" on its first line and runs until it is killed. Paths keep the
 // SAT host as their first segment (http://127.0.0.1:PORT/<sat host>/<service path>); a host that
 // starts with "reten" is the retenciones service, any other the CFDI service.
@@ -63,7 +63,7 @@ namespace SatStandIn
                 int i = a.IndexOf('=');
                 if (a.StartsWith("--") && i > 0) Opciones[a.Substring(2, i - 2)] = a.Substring(i + 1);
             }
-            if (!Opciones.ContainsKey("datos")) { Console.Error.WriteLine("Uso: SatStandIn.exe --datos=CARPETA [--puerto=N] [--listo=SEG] [--tope=N] [--por-paquete=N] [--folios-dia=N]"); return 2; }
+            if (!Opciones.ContainsKey("datos")) { Console.Error.WriteLine("Uso: SatStandIn.exe --datos=CARPETA [--puerto=N] [--listo=SEG] [--tope=N] [--folios-dia=N]"); return 2; }
             foreach (string f in Directory.EnumerateFiles(Opciones["datos"], "*.xml", SearchOption.AllDirectories))
                 Documentos.Add(Leer(File.ReadAllBytes(f)));
             int puerto = Opcion("puerto", 0);
@@ -289,7 +289,7 @@ namespace SatStandIn
         static void ArmarPaquetes(Solicitud s)
         {
             s.Paquetes = new List<string>();
-            int tam = Math.Max(1, Opcion("por-paquete", 1000));
+            const int tam = 1000;
             for (int i = 0; i * tam < s.Documentos.Count; i++)
             {
                 string id = s.Id + "_" + (i + 1).ToString("00");

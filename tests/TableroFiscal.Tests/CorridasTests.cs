@@ -205,7 +205,19 @@ namespace TableroFiscal.Tests
         public void Orquestar_un_rfc_con_mes_priorizado_lo_pide_al_sat_por_descargaSAT() => ConRfcEnElEquipo((i, rfc) =>
         {
             string mes = DateTime.Now.AddMonths(-1).ToString("yyyy-MM");
-            int codigo = i.Correr("--orquestar", "--rfc", rfc.ToLowerInvariant(), "--priorizar", "CFDI-R-" + mes);
+            // the progress detail, as the dashboard reads it from cola.json while the run goes on
+            var detalles = new HashSet<string>();
+            int codigo;
+            using (var p = i.Iniciar("--orquestar", "--rfc", rfc.ToLowerInvariant(), "--priorizar", "CFDI-R-" + mes))
+            {
+                _ = p.StandardOutput.ReadToEndAsync();
+                for (int n = 0; n < 2400 && !p.WaitForExit(50); n++)
+                    try { detalles.Add((string)i.Leer("cola.json")["Items"][0]["Detalle"]); } catch { }
+                Assert.True(p.HasExited, "TableroFiscal no terminó");
+                codigo = p.ExitCode;
+            }
+            // it follows descargaSAT's events on its output
+            Assert.Contains("Solicitud enviada al SAT; el SAT la prepara (de minutos a horas)…", detalles);
 
             var cola = i.Leer("cola.json");
             Assert.Equal(("manual", 0, 0), ((string)cola["Origen"], codigo, (int)cola["Items"][0]["Codigo"]));

@@ -75,6 +75,9 @@ namespace descargaSAT.Tests
             return f;
         }
 
+        /// <summary>The lines the last run printed.</summary>
+        public string[] Lineas;
+
         /// <summary>descargaSAT.exe --vuelta rfc=… raiz=… plus the given arguments; the exit code and the last line it printed.</summary>
         public Tuple<int, string> Correr(params string[] args)
         {
@@ -91,8 +94,8 @@ namespace descargaSAT.Tests
             {
                 string salida = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                string[] lineas = salida.Trim().Split('\n');
-                return Tuple.Create(p.ExitCode, lineas[lineas.Length - 1].Trim());
+                Lineas = salida.Trim().Split('\n');
+                return Tuple.Create(p.ExitCode, Lineas[Lineas.Length - 1].Trim());
             }
         }
 

@@ -92,10 +92,11 @@ namespace descargaSAT.Tests
         }
 
         [Fact]
-        public void D3_Alta_de_efirma_rechaza_vencida_y_contrasena_erronea()
+        public void D3_Alta_de_efirma_rechaza_vencida_y_contrasena_erronea_y_registra_la_buena()
         {
             using (Entorno e = new Entorno())
             {
+                e.IniciarSat();
                 string cer = Path.Combine(e.Temp, "e.cer"), key = Path.Combine(e.Temp, "e.key");
                 Ventana(e, f =>
                 {
@@ -109,10 +110,12 @@ namespace descargaSAT.Tests
                     Assert.Equal(new[] { "La contraseña no corresponde a la llave privada de la e.Firma" }, Clic(f, "btnAlta", "otra"));
                     Assert.False(Directory.Exists(e.DirRfc));
 
-                    // The right password passes the certificate checks and stops at the SAT token call:
-                    // here WCF message security is missing (Mono), so the taxpayer is never created.
-                    Assert.Single(Clic(f, "btnAlta", "secreto"));
-                    Assert.False(Directory.Exists(e.DirRfc));
+                    // the right password gets the SAT's token and registers the taxpayer
+                    Assert.Empty(Clic(f, "btnAlta", "secreto"));
+                    Assert.Equal("e.firma registrada: " + e.Rfc, C<Label>(f, "lblEstado").Text);
+                    Assert.Equal(File.ReadAllBytes(cer), File.ReadAllBytes(Path.Combine(e.DirRfc, "e.firma.cer")));
+                    Assert.Equal(File.ReadAllBytes(key), File.ReadAllBytes(Path.Combine(e.DirRfc, "e.firma.key")));
+                    Assert.Equal("secreto", talnoza.winShellAPI.DesktopServices.Decrypt(File.ReadAllText(Path.Combine(e.DirRfc, "e.firma.pwd"))));
                 });
             }
         }

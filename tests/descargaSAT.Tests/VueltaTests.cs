@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using talnoza.winShellAPI;
 using Xunit;
 
@@ -32,6 +33,8 @@ namespace descargaSAT.Tests
                 Tuple<int, string> r = e.Correr(cfg);
                 Assert.Equal(0, r.Item1);
                 Assert.StartsWith("{\"codigo\":0", r.Item2);
+                // the run's events come first on the output, as they go to its log
+                Assert.Equal(File.ReadAllLines(Path.Combine(e.DirRfc, "bitacora.jsonl")), e.Lineas.Take(e.Lineas.Length - 1).Select(l => l.Trim()));
                 Assert.True(Convert.ToInt32(e.Json(Path.Combine(e.DirRfc, "estado", "ultima_vuelta.json"))["solicitudes_nuevas"]) > 0);
                 Assert.False(Directory.Exists(Path.Combine(e.Raiz, e.Rfc)));
 

@@ -1,4 +1,6 @@
 // Cliente del servicio de autenticación de la descarga masiva del SAT (el token que pide Servicio.ObtenerToken).
+using System;
+using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 
@@ -15,9 +17,18 @@ namespace descargaSAT.SAT.Autenticacion
     {
         public AutenticacionClient(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress) { }
 
+        /// <summary>
+        /// El Timestamp firmado con la e.firma lo arma y lo envía descargasat.dkl (autenticar), a la
+        /// dirección del cliente y con su certificado: el WCF de Mono no tiene seguridad de mensaje.
+        /// </summary>
         public string Autentica()
         {
-            return Channel.Autentica();
+            Dictionary<string, object> context = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            context["efirma"] = ClientCredentials.ClientCertificate.Certificate;
+            context["cmd"] = "aut";
+            context["arg"] = Endpoint.Address.Uri.ToString();
+            Servicio.ExecDKL(context);
+            return context["data"].ToString();
         }
     }
 }
