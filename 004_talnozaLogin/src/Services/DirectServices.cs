@@ -62,15 +62,15 @@ namespace talnoza.Services
 
             try
             {
-                DataTable dt = Table(qUsuario, Params("usuario", user ?? ""));
+                DataTable dt = Table(qUsuario, Consultas.Params("usuario", user ?? ""));
                 if (dt.Rows.Count == 0)
                     throw new Exception("Usuario o contraseña incorrectos");
                 string hash = InfoPassword.GetMD5(pwd ?? "", UseHashMD5Unicode);
                 if (!string.Equals(Convert.ToString(dt.Rows[0]["UserPwd"]), hash, StringComparison.OrdinalIgnoreCase))
                     throw new Exception("Usuario o contraseña incorrectos");
 
-                string idSession = Guid.NewGuid().ToString("N").ToUpper();
-                Execute(qSesionAgregar, Params("guid", Guid.NewGuid().ToString("N").ToUpper(),
+                string idSession = Consultas.NuevoGuid();
+                Execute(qSesionAgregar, Consultas.Params("guid", Consultas.NuevoGuid(),
                     "fkuser", Convert.ToInt32(dt.Rows[0]["sys_pk"]), "usuario", Convert.ToString(dt.Rows[0]["UserID"]),
                     "idsession", idSession, "equipo", Environment.MachineName));
                 IdSession = idSession;
@@ -93,14 +93,14 @@ namespace talnoza.Services
         public void Disconnect()
         {
             if (!string.IsNullOrEmpty(IdSession) && driver.Access != null && driver.Access.Connected)
-                Execute(qSesionCerrar, Params("idsession", IdSession));
+                Execute(qSesionCerrar, Consultas.Params("idsession", IdSession));
             IdSession = "";
             dataSession.Clear();
         }
 
         public bool CheckPermission(string user, string idPermission)
         {
-            object n = Scalar(qPermiso, Params("usuario", user ?? "", "permiso", idPermission ?? ""));
+            object n = Scalar(qPermiso, Consultas.Params("usuario", user ?? "", "permiso", idPermission ?? ""));
             return n != null && Convert.ToInt64(n) > 0;
         }
 
@@ -109,7 +109,7 @@ namespace talnoza.Services
         /// </summary>
         public void BurnTempPermission(string code)
         {
-            if (Execute(qQuemarPermiso, Params("codigo", code ?? "")) <= 0)
+            if (Execute(qQuemarPermiso, Consultas.Params("codigo", code ?? "")) <= 0)
                 throw new Exception("El código de autorización no existe o ya fue utilizado");
         }
 
@@ -213,7 +213,7 @@ namespace talnoza.Services
         {
             Entity e = NewEntity(entityType);
             Access acc = Acceso;
-            if (!driver.Manipulation.load(e, "sys_pk = @sys_pk", Params("sys_pk", sys_pk), level))
+            if (!driver.Manipulation.load(e, "sys_pk = @sys_pk", Consultas.Params("sys_pk", sys_pk), level))
                 throw Error(acc, "No existe el registro " + sys_pk + " de '" + entityType + "'");
             return e;
         }
@@ -329,14 +329,6 @@ namespace talnoza.Services
             foreach (DataColumn c in row.Table.Columns)
                 d[c.ColumnName] = row[c];
             return d;
-        }
-
-        internal static Parameters Params(params object[] pares)
-        {
-            Parameters p = new Parameters();
-            for (int i = 0; i + 1 < pares.Length; i += 2)
-                p.add((string)pares[i], pares[i + 1]);
-            return p;
         }
 
         #endregion
