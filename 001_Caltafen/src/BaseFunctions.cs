@@ -440,7 +440,7 @@ namespace Caltafen
         private static decimal NOW()
         {
             // Local time, in the same yyyyMMdd.HHmmss form that TIMEADD produces.
-            return Convert.ToDecimal(DateTime.Now.ToString("yyyyMMdd.HHmmss"));
+            return Convert.ToDecimal(DateTime.Now.ToString("yyyyMMdd.HHmmss"), System.Globalization.CultureInfo.InvariantCulture);
         }
         private static decimal YEAR(object NDT)
         {
