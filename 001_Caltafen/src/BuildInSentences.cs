@@ -60,11 +60,11 @@ namespace Caltafen
                 return null;
 
             // Walks every segment except the last one. Each step must be a record, and otherwise
-            // null is returned. The dictionary indexer throws KeyNotFoundException for a missing
-            // key rather than returning null.
+            // null is returned. A missing key also returns null.
             for (int n = 1; n < all.Length - 1; n++)
             {
-                curobj = ((IDictionary<String, object>)curobj)[all[n]];
+                if (!((IDictionary<String, object>)curobj).TryGetValue(all[n], out curobj))
+                    return null;
 
                 if (curobj == null)
                     return null;
@@ -73,7 +73,9 @@ namespace Caltafen
                     return null;
             }
 
-            object val = ((IDictionary<String, object>)curobj)[all[all.Length - 1]];
+            object val;
+            if (!((IDictionary<String, object>)curobj).TryGetValue(all[all.Length - 1], out val))
+                return null;
 
             DataItem ret = new DataItem();
             // The type codes used here are 0 for null, 1 for text, 2 for number and 3 for object.
@@ -295,6 +297,8 @@ namespace Caltafen
             Dictionary<String, String> ContextMapVars = context.MapVars;
             ContextBlock ContextMapSource = context.MapSource;
 
+            try
+            {
             context.pasteCodeForFunction = element.Attributes["func"];
             context.PasteCode = element.Childs;
 
@@ -361,10 +365,14 @@ namespace Caltafen
             else 
                 context.Eval(fExpr);
 
-            context.pasteCodeForFunction = ContextForFunction;
-            context.PasteCode = ContextPasteChilds;
-            context.MapVars = ContextMapVars;
-            context.MapSource = ContextMapSource;
+            }
+            finally
+            {
+                context.pasteCodeForFunction = ContextForFunction;
+                context.PasteCode = ContextPasteChilds;
+                context.MapVars = ContextMapVars;
+                context.MapSource = ContextMapSource;
+            }
         }
 
         /// <summary>
@@ -1016,9 +1024,13 @@ namespace Caltafen
             {
                 String memberName = varName.Trim().TrimStart('@');
                 Variable v = context.GetVariable(varName.Trim());
+                if (v == null)
+                    v = checkVarMap(varName.Trim(), context);
+                if (v == null)
+                    throw new Exception("No existe la variable '" + varName.Trim() + "'");
 
                 if (v.IsReference)
-                    baseObj[memberName] = context.GetObject(varName);
+                    baseObj[memberName] = context.GetObject(varName.Trim());
                 else
                     switch (v.Type)
                     {
