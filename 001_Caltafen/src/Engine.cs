@@ -68,6 +68,7 @@ namespace Caltafen
 		/// <param name="functionsCaseInsensitive">If set to <c>true</c> functions case insensitive.</param>
 		public Engine(string expression, bool varsCaseInsensitive, bool functionsCaseInsensitive)
       {
+         TokenFinLinea = "\r\n";
          _Core = new eSolver(varsCaseInsensitive, functionsCaseInsensitive);
          BaseFunctions.AddTo(_Core);
 			Expression = expression;
