@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Diagnostics;
 
@@ -44,10 +45,13 @@ namespace Caltafen
             log.Clear();
 
             // The search order is the source folder, then the executable folder, then configured
-            // paths. The list is static, so it grows across calls and the first match wins.
-            if (!string.IsNullOrWhiteSpace(Path.GetDirectoryName(srcFile)) && !Document.Paths.Contains(Path.GetDirectoryName(srcFile)))
+            // paths. The list is static, so the source folder is put back in front on each call.
+            if (!string.IsNullOrWhiteSpace(Path.GetDirectoryName(srcFile)))
             {
+                string[] others = Document.Paths.Where(p => p != Path.GetDirectoryName(srcFile)).ToArray();
+                Document.Paths.Clear();
                 Document.Paths.Add(Path.GetDirectoryName(srcFile));
+                Document.Paths.UnionWith(others);
             }
 
             if (!Document.Paths.Contains(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location)))
