@@ -211,7 +211,7 @@ namespace Caltafen
                                     if (string.IsNullOrWhiteSpace(element.Attributes["step"])) element.Attributes["step"] = element.Attributes["var"] + "+1";
                                     CreateVar(context, element.Attributes["var"], element.Attributes["start"], false);
                                     // The test is true while it evaluates to any nonzero number.
-                                    while (context.Eval(element.Attributes["test"]).NumericValue != 0)
+                                    while (evalOrThrow(context, element.Attributes["test"]).NumericValue != 0)
                                     {
                                         context.CicleStack.Push(new CicleLayer());
                                         if (!this.procChilds(context, element.Childs, parent))
@@ -275,7 +275,7 @@ namespace Caltafen
                             // Temporary objects are cleaned after evaluation so values created
                             // only for this sentence do not stay in the context.
                             case "dkli-that": { BuildInSentences.sentence_THAT(element, context); context.ConditionalStack.Peek().LastElement = element; context.CleanObjects(); break; }
-                            case "dkli-call": { if (!element.Attributes.ContainsKey("expression")) throw new Exception("Se esperaba una función o expresión"); context.Eval(element.Attributes["expression"]); context.ConditionalStack.Peek().LastElement = element; context.CleanObjects(); break; }
+                            case "dkli-call": { if (!element.Attributes.ContainsKey("expression")) throw new Exception("Se esperaba una función o expresión"); DataItem callResult = context.Eval(element.Attributes["expression"]); context.ConditionalStack.Peek().LastElement = element; context.CleanObjects(); if (callResult.IsError) throw new Exception(callResult.Message); break; }
 
                             // Function and return handle their own bodies, so the children are not
                             // run here.
@@ -463,6 +463,13 @@ namespace Caltafen
                 }
             }
 
+        }
+
+        private static DataItem evalOrThrow(ContextBlock context, string expression)
+        {
+            DataItem item = context.Eval(expression);
+            if (item.IsError) throw new Exception(item.Message);
+            return item;
         }
 
         public List<IChild> Perform(List<IChild> collection, ContextBlock context)
