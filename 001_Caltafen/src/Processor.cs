@@ -428,12 +428,13 @@ namespace Caltafen
             if (text[i + 1] == Mark || text[i + 1] == '<')
             {
               int j = 1;
-              // The text index is checked before the bound, so a marker with no closing ">" throws
-              // IndexOutOfRangeException.
-              while (text[i + j] != closeBlock && j < text.Length)
+              // The bound is checked before the text index; a marker with no closing ">" is left as
+              // it is.
+              while (i + j < text.Length && text[i + j] != closeBlock)
               {
                 j++;
               }
+              if (i + j >= text.Length) break;
 
               var gid = "%" + Guid.NewGuid().ToString().Replace("-", "") + "%";
               var sValue = text.Substring(i + 1, j);
