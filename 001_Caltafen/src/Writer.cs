@@ -126,8 +126,8 @@ namespace Caltafen
             string args = "";
             bool justName = false;
             // The bare id is enough when the element's id is its own name and it has no positional
-            // arguments.
-            if (this.elements[n.Name].ID == defEle[this.elements[n.Name].ID] && !this.elements[n.Name].HasArgs)
+            // arguments and no attributes.
+            if (this.elements[n.Name].ID == defEle[this.elements[n.Name].ID] && !this.elements[n.Name].HasArgs && n.Attributes.Count == 0)
             {
                 s.AppendLine(indentStr(indent) + this.elements[n.Name].ID);
                 justName = true;
@@ -283,7 +283,7 @@ namespace Caltafen
                             finalName = prefix.Replace('-', '_') + "." + atName.Replace('-', '_');
                         else finalName = atName.Replace('-', '_');
                         fin = finalName;
-                        while (dic2.ContainsKey(fin))
+                        while (dic2.ContainsKey(fin) || dic.ContainsKey(fin))
                         {
                             x++;
                             fin = finalName + x.ToString();
