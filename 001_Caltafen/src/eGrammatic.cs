@@ -55,6 +55,7 @@ namespace Caltafen
 		public void Init()
 		{
 			idx = 0;
+			anidacion = 0;
 			ClearErrors();
 		}
 
@@ -108,7 +109,7 @@ namespace Caltafen
 								idx++;
 								NewNode = new Expression();
 								((Expression)NewNode).Symbols = Tree();
-								if (NewNode == null)
+								if (((Expression)NewNode).Symbols == null)
 								{
 									return null;
 								}
