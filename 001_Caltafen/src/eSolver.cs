@@ -22,6 +22,8 @@ namespace Caltafen
         /// </summary>
         IDictionary<string, Delegate> tableFunc = new Dictionary<string, Delegate>(StringComparer.OrdinalIgnoreCase);
         IList<ISymbol> parbol;
+        // Priority of the operator that started the current recursive call of pEval.
+        int pisoRec = -1;
 
         public IDictionary<string, DataItem> Vars { get { return tableVars; } }
         public IDictionary<string, Delegate> Functions { get { return tableFunc; } }
@@ -401,7 +403,8 @@ namespace Caltafen
         /// idx is shared with recursive calls so that a nested call consumes the tokens it
         /// evaluates. When the next operator binds tighter (tipo &gt; tip), the right-hand side is
         /// evaluated recursively first. Example: 2 + 3 * 4 recurses at 3, gives 12, then 14. With
-        /// rec set, meeting a looser operator ends the nested call so the caller can continue.
+        /// rec set, meeting an operator that binds no tighter than the caller's ends the nested
+        /// call so the caller can continue.
         /// </summary>
         private DataItem pEval(IList<ISymbol> E, ref int idx, bool rec)
         {
@@ -432,6 +435,7 @@ namespace Caltafen
                 // Operands and operators must alternate; two operands in a row are an error.
                 if (E[idx].Type != TypeOfSymbols.Operador)
                 {
+                    izq = new DataItem();
                     izq.Error("Se esperaba un operador");
                     return izq;
                 }
@@ -447,15 +451,19 @@ namespace Caltafen
                     tipo = prioridadop(((Symbol)E[idx + 1]).SymbolString);
                     if (tipo > tip)
                     {
+                        int piso = pisoRec;
+                        pisoRec = tip;
                         der = pEval(E, ref idx, true);
+                        pisoRec = piso;
                     }
                     else
                     {
                         der = asignar(E[idx]);
-                        // Inside a recursive call, a looser operator next means this call must
-                        // return after applying the current operator, leaving idx on the right
-                        // operand. The caller's idx + 1 then moves past it.
-                        if (tipo < tip && rec)
+                        // Inside a recursive call, a next operator that binds no tighter than the
+                        // caller's means this call must return after applying the current
+                        // operator, leaving idx on the right operand. The caller's idx + 1 then
+                        // moves past it.
+                        if (tipo <= pisoRec && rec)
                         {
                             ar = operacion(izq, der, sm);
                             break;
@@ -479,6 +487,10 @@ namespace Caltafen
                 if (ar.IsError)
                 {
                     return ar;
+                }
+                if (rec && idx + 1 <= E.Count - 1 && prioridadop(((Symbol)E[idx + 1]).SymbolString) <= pisoRec)
+                {
+                    break;
                 }
                 // Steps past the right operand; the next loop iteration reuses ar as the left
                 // side.

@@ -128,6 +128,7 @@ public class CaltafenTests
         }
         var data = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["n"] = 1, ["cmd"] = "" };
         Assert.Contains("<salida r = \"3\" />", Program.RunCode(Functions, "context", data));
+        Assert.Contains("<v x = \"1\" />", Program.RunCode(Defs + "r {\n#!\n  let x = 1 < 2 * 3 + 4\n#$\n  v(x=\"#<x>\") {}\n}\n", "", null));
     }
 
     [Fact]
