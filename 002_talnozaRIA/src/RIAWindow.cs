@@ -146,7 +146,7 @@ namespace talnoza.RIA {
             try {
                 RegistryKey rk;
                 if ( (int)tree == (int)RegistryTree.currentUser) {
-					rk = Registry.CurrentUser.OpenSubKey(key, true);
+					rk = Registry.CurrentUser.CreateSubKey(key);
 				} else {
                     rk = Registry.LocalMachine.OpenSubKey(key, true);
                 }
