@@ -54,7 +54,7 @@ namespace talnoza.winShellAPI
         {
             get
             {
-                if (CurrentRow == null)
+                if (CurrentRow == null || CurrentRow.IsNewRow)
                     return null;
                 // Assumes the grid is bound to a DataTable, so each bound item is a DataRowView;
                 // FieldList is passed on to limit which fields are copied.
