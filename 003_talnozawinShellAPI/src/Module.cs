@@ -104,7 +104,7 @@ namespace talnoza.winShellAPI
 
         public void CloseAll()
         {
-            foreach (Form f in _Forms.Values)
+            foreach (Form f in new List<Form>(_Forms.Values))
             {
                 f.Close();
             }
