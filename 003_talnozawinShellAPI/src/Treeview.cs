@@ -84,6 +84,7 @@ namespace talnoza.winShellAPI
 
                 foreach (TreeNode node in _DefaultNodes)
                 {
+                    node.Nodes.Clear();
                     this.Nodes.Add(node);
                 }
 
@@ -134,7 +135,7 @@ namespace talnoza.winShellAPI
             if(n.Tag != null && n.Tag is TreeNodeTagInfo)
             {
                 TreeNodeTagInfo t = (TreeNodeTagInfo)n.Tag;
-                dic[t.TypeName + t.KeyValue.ToString()] = n;
+                dic[t.TypeName + Convert.ToString(t.KeyValue)] = n;
                 foreach (TreeNode c in n.Nodes)
                 {
                     fillDic(dic, c);
@@ -270,6 +271,7 @@ namespace talnoza.winShellAPI
                 this.Nodes.Clear();
                 foreach (TreeNode node in _DefaultNodes)
                 {
+                    node.Nodes.Clear();
                     this.Nodes.Add(node);
                 }
 
@@ -296,7 +298,7 @@ namespace talnoza.winShellAPI
             TreeNode t = new TreeNode(nodeText(tipo, rec), tipo.ImageIndex, tipo.SelectedImageIndex);
             t.Tag = new TreeNodeTagInfo( nodeKey(tipo, rec),rec);             
             ((TreeNodeTagInfo)t.Tag).TypeName = tipo.Name;
-            dic[((TreeNodeTagInfo)t.Tag).TypeName + ((TreeNodeTagInfo)t.Tag).KeyValue.ToString() ] = t;
+            dic[((TreeNodeTagInfo)t.Tag).TypeName + Convert.ToString(((TreeNodeTagInfo)t.Tag).KeyValue) ] = t;
             col.Add(t);
         }
 
