@@ -180,6 +180,7 @@ namespace talnoza.Login
         internal static void LoadDataPermissions(ComboBox cbo)
         {
             Parametros.clear();
+            cbo.DataSource = null;
             cbo.Items.Clear();
             cbo.DataSource = ConnectionManager.ieIDriver.Query.datatable("sys_DE7A7CAD931B4D839F8B685F40E00953", Parametros);
             cbo.DisplayMember = ((DataTable)cbo.DataSource).Columns[1].ColumnName;
