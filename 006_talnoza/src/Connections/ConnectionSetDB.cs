@@ -501,13 +501,12 @@ namespace talnoza.Connections
                 setErrAccess("", true);
             }
 
-            // The dictionary takes the engine name of the repository's own Access, not the
-            // EngineType argument.
+            // The dictionary takes the EngineType argument as its engine name.
             if (!string.IsNullOrEmpty(ConnectionSQLDictionaryFile))
             {
                 string DicData = File.ReadAllText(ConnectionSQLDictionaryFile);
                 DicDB Dic = (DicDB) Driver.GetEntityObject(nameof(DicDB));
-                Dic.DicEngine = Driver.Access.Engine.Name;
+                Dic.DicEngine = EngineType;
                 Dic.DicData = DicData;
                 // The dictionary is linked to both the new connection and the application.
                 Dic.DicFkCnn = CnnDB;
