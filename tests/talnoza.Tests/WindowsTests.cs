@@ -221,6 +221,7 @@ namespace talnoza.Tests
                 {
                     new DefChangeItem { Type = typeItemChange.Host, IfoldValue = "127.0.0.2", NewValue = TestEnv.Host },
                     new DefChangeItem { Type = typeItemChange.User, NewValue = "otro" },
+                    new DefChangeItem { Type = typeItemChange.Pwd, NewValue = "a&b<c" },
                 }, "MY_SQL");
                 b.Run(r);
 
@@ -230,6 +231,7 @@ namespace talnoza.Tests
                     Engine e = again.NewEngine(qn);
                     Assert.Equal(TestEnv.Host, e.Host);
                     Assert.Equal("otro", e.UserName);
+                    Assert.Equal("a&b<c", e.Password);
                 }
             }
         }

@@ -43,8 +43,8 @@ namespace talnoza.Connections
         }
 
         /// <summary>
-        /// Values are written without XML escaping, so a value holding "&lt;" or "&amp;" yields
-        /// text that Load cannot parse back; null values are skipped.
+        /// Values are written with "&amp;", "&lt;" and "&gt;" escaped so Load can parse them back;
+        /// null values are skipped.
         /// </summary>
         public string getXML(string documentElementName, bool withXmlTag = true)
         {
@@ -53,7 +53,7 @@ namespace talnoza.Connections
             sb.AppendLine("\t<" + documentElementName + ">");
             foreach (var item in this)
             {
-                if (item.Value != null) sb.AppendLine("\t\t<" + item.Key + ">" + item.Value + "</" + item.Key + ">");
+                if (item.Value != null) sb.AppendLine("\t\t<" + item.Key + ">" + item.Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</" + item.Key + ">");
             }
             sb.AppendLine("\t</" + documentElementName + ">");
             return sb.ToString();
