@@ -147,9 +147,9 @@ public static class Importar
         var d = new DocVisor();
         try { IndiceVisor.LeerXml(datos, d, ""); }
         catch (Exception e) { r.invalidos++; Razon(r, origen, "XML mal formado (" + e.Message + ")"); return null; }
-        // The UUID must be exactly 36 characters, the hyphenated form, before it is used as a file
-        // name.
-        if (d.err != "" || d.u.Length != 36) { r.invalidos++; Razon(r, origen, d.err != "" ? d.err : "sin UUID"); return null; }
+        // The UUID must be exactly 36 characters, the hyphenated form, with no character that a
+        // file name can't hold, before it is used as a file name.
+        if (d.err != "" || d.u.Length != 36 || d.u.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) { r.invalidos++; Razon(r, origen, d.err != "" ? d.err : "sin UUID"); return null; }
         if (!DateTime.TryParse(d.f, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fecha))
         { r.invalidos++; Razon(r, origen, "sin fecha de emisión"); return null; }
 
