@@ -103,9 +103,11 @@ public static class IndiceVisor
                 // failure to read or parse it falls back to rebuilding the month from disk.
                 if (guardado is null || guardado.firma != firma || guardado.version != Version)
                 {
-                    // The stale cache's rows are passed on so ArmarMes can keep XMLs already
-                    // parsed at the same path instead of reading them again.
-                    var anterior = guardado?.docs ?? new List<DocVisor>();
+                    // The stale cache's rows whose XML was last written before that cache file
+                    // are passed on so ArmarMes can keep them instead of reading them again.
+                    var hecho = File.Exists(archivo) ? File.GetLastWriteTimeUtc(archivo) : DateTime.MinValue;
+                    var anterior = (guardado?.docs ?? new List<DocVisor>())
+                        .Where(v => File.GetLastWriteTimeUtc(Path.Combine(raiz, v.ruta)) < hecho).ToList();
                     guardado = new CacheMes { firma = firma, version = Version,
                                               docs = ArmarMes(raiz, rfc, mes, anterior) };
                     // A failed write is ignored: the rebuilt month is still used in memory and the

@@ -318,6 +318,10 @@ namespace TableroFiscal.Tests
             Assert.Equal("en_descarga", cob.meses[otro].estado);
             var fila = Descargas.Cobertura(new List<string> { Rfc }, i.Raiz, hoy, 3).Single();
             Assert.Equal(new[] { "en_descarga", "faltan", "sin_datos" }, fila.Meses.Select(c => c.Estado));
+            // el XML cambia en su lugar: el visor lo lee de nuevo
+            string xml = Path.Combine(dir, "Recibidos", "AAAAAAAA-0000-0000-0000-000000000001.xml");
+            File.WriteAllText(xml, File.ReadAllText(xml).Replace("Total=\"116\"", "Total=\"232\""));
+            Assert.Equal(232m, IndiceVisor.Documentos(i.Raiz, Rfc, TimeSpan.Zero, Path.Combine(i.Dir, "cache")).Single(v => v.x).tot);
         }
 
         [Fact]
