@@ -74,7 +74,17 @@ namespace descargaSAT
                         if (!File.Exists(f)) continue; // condición de carrera rara: reintenta
                         if (!Caducado(f)) return null; // vigente y no es nuestro
                         // Candado abandonado (el que lo tomó murió): se arrebata y una sola pasada más.
-                        try { File.Delete(f); } catch { return null; }
+                        try
+                        {
+                            // Held without read/write sharing while the expiry is checked again, so
+                            // only one process can delete the file, and never a freshly created one.
+                            using (new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Delete))
+                            {
+                                if (!Caducado(f)) return null;
+                                File.Delete(f);
+                            }
+                        }
+                        catch { return null; }
                     }
                 }
                 return null;
