@@ -135,6 +135,7 @@ namespace descargaSAT
                 HttpRequestMessageProperty propiedad = new HttpRequestMessageProperty();
                 propiedad.Headers["Authorization"] = "WRAP access_token=\"" + Uri.UnescapeDataString(TOKEN) + "\"";
                 OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = propiedad;
+                solicitud.Signature = ObtenerFirmaSolicitud(FIEL, string.Empty);
                 solicitud.RfcReceptor = RFC;
                 solicitud.TipoComprobante = null;
                 return cliente.SolicitaDescargaRecibidos(solicitud);
@@ -387,7 +388,7 @@ namespace descargaSAT
             SAT.Descarga.SignatureType firma = new SAT.Descarga.SignatureType();
             firma.SignedInfo = new SAT.Descarga.SignedInfoType();
             firma.SignedInfo.CanonicalizationMethod = new SAT.Descarga.CanonicalizationMethodType();
-            firma.SignedInfo.CanonicalizationMethod.Algorithm = "http://www.w3.org/TR/2001/REC-xmlc14n-20010315";
+            firma.SignedInfo.CanonicalizationMethod.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
             firma.SignedInfo.SignatureMethod = new SAT.Descarga.SignatureMethodType();
             firma.SignedInfo.SignatureMethod.Algorithm = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
             SAT.Descarga.SignedInfoType signedInfo = firma.SignedInfo;
