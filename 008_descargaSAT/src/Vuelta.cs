@@ -1682,6 +1682,7 @@ namespace descargaSAT
                 default: s.estado = "con_error"; break;
             }
             s.mensaje = Limpio(ex.Message); s.cerrada = F(DateTime.Now);
+            if (s.clase == "metadata") CerradaHistorial(s);
             return cod;
         }
 
