@@ -362,19 +362,19 @@ namespace Caltafen
             {
                 throw new Exception("Faltan parámetros de la función _new");
             }
-            Type dotipo = null;
+            Type tipo = null;
             List<object> prms = new List<object>();
             switch (parametros.Count)
             {
                 case 1:
-                    dotipo = context.GetType(parametros[0].ToString());
+                    tipo = context.GetType(parametros[0].ToString());
                     break;
                 // With two arguments, a string first means (typeName, oneCtorArg). Anything else
                 // means (assemblyIndex, typeName) with no constructor arguments.
                 case 2:
                     if (parametros[0] is string)
                     {
-                        dotipo = context.GetType(parametros[0].ToString());
+                        tipo = context.GetType(parametros[0].ToString());
                         prms.Add(parametros[1]);
                     }
                     else
@@ -383,11 +383,11 @@ namespace Caltafen
                         {
                             if (Convert.ToInt32(parametros[0]) >= 0)
                             {
-                                dotipo = context.GetType((Assembly)context.GetObjectByIndex(Convert.ToInt32(parametros[0])), parametros[1].ToString());
+                                tipo = context.GetType((Assembly)context.GetObjectByIndex(Convert.ToInt32(parametros[0])), parametros[1].ToString());
                             }
                             else
                             {
-                                dotipo = context.GetType(parametros[1].ToString());
+                                tipo = context.GetType(parametros[1].ToString());
                             }
                         }
                         catch (Exception x)
@@ -399,7 +399,7 @@ namespace Caltafen
                 default:
                     if (parametros[0] is string)
                     {
-                        dotipo = context.GetType(parametros[0].ToString());
+                        tipo = context.GetType(parametros[0].ToString());
                         for (int idx = 1; idx < parametros.Count; idx++)
                         {
                             prms.Add(parametros[idx]);
@@ -411,11 +411,11 @@ namespace Caltafen
                         {
                             if (Convert.ToInt32(parametros[0]) >= 0)
                             {
-                                dotipo = context.GetType((Assembly)context.GetObjectByIndex(Convert.ToInt32(parametros[0])), parametros[1].ToString());
+                                tipo = context.GetType((Assembly)context.GetObjectByIndex(Convert.ToInt32(parametros[0])), parametros[1].ToString());
                             }
                             else
                             {
-                                dotipo = context.GetType(parametros[1].ToString());
+                                tipo = context.GetType(parametros[1].ToString());
                             }
                             for (int idx = 2; idx < parametros.Count; idx++)
                             {
@@ -430,22 +430,22 @@ namespace Caltafen
 
                     break;
             }
-            if (dotipo != null)
+            if (tipo != null)
             {
 
-                object dodb;
+                object instancia;
 
                 // Constructor arguments are matched by their runtime types. With none, the
                 // parameterless constructor is used.
                 if (prms.Count > 0)
                 {
-                    dodb = Activator.CreateInstance(dotipo, prms.ToArray());
+                    instancia = Activator.CreateInstance(tipo, prms.ToArray());
                 }
                 else
                 {
-                    dodb = Activator.CreateInstance(dotipo);
+                    instancia = Activator.CreateInstance(tipo);
                 }
-                return context.StoreObject(dodb);
+                return context.StoreObject(instancia);
             }
             return -1;
         }
@@ -1027,22 +1027,22 @@ namespace Caltafen
         /// </summary>
         public static void _gettype(ContextBlock context, EventGetFunction e)
         {
-            Type dotipo = null;
+            Type tipo = null;
             switch (e.Parameters.Count)
             {
                 case 1:
-                    dotipo = context.GetType(e.Parameters[0].ToString());
+                    tipo = context.GetType(e.Parameters[0].ToString());
                     break;
                 case 2:
                     try
                     {
                         if (Convert.ToInt32(e.Parameters[0]) >= 0)
                         {
-                            dotipo = context.GetType((Assembly)context.GetObjectByIndex(Convert.ToInt32(e.Parameters[0])), e.Parameters[1].ToString());
+                            tipo = context.GetType((Assembly)context.GetObjectByIndex(Convert.ToInt32(e.Parameters[0])), e.Parameters[1].ToString());
                         }
                         else
                         {
-                            dotipo = context.GetType(e.Parameters[1].ToString());
+                            tipo = context.GetType(e.Parameters[1].ToString());
                         }
                     }
                     catch (Exception x)
@@ -1054,9 +1054,9 @@ namespace Caltafen
                     throw new Exception("Parámetros inválidos");
             }
 
-            if (dotipo != null)
+            if (tipo != null)
             {
-                e.ReturnValue = context.CreateNumericDataItem(context.StoreObject(dotipo));
+                e.ReturnValue = context.CreateNumericDataItem(context.StoreObject(tipo));
                 e.Done = true;
                 return;
             }

@@ -494,7 +494,7 @@ namespace Caltafen
             try
             {
 				var assembly = AssemblyLoaded(fnc.AssemblyIndex);
-                var ticoTipo = this.GetType(assembly, fnc.TypeName);
+                var targetType = this.GetType(assembly, fnc.TypeName);
                 // The '*' markers are stripped before the signature is parsed into types. They are
                 // kept in fnc.Arguments to flag the arguments that are object references.
                 var typesList = ArgumentsTypes(assembly, fnc.Arguments.Replace("*", ""), parameters);
@@ -502,7 +502,7 @@ namespace Caltafen
                 // parameters.
                 typesList = typesList == null ? new Type[0] : typesList;
 
-                MethodInfo method = ticoTipo.GetMethod(fnc.MethodName, typesList);
+                MethodInfo method = targetType.GetMethod(fnc.MethodName, typesList);
                 if (method == null)
                     throw new Exception("Método '" + fnc.MethodName + "' no encontrado con la firma indicada.");
                 object res = null;

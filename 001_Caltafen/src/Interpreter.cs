@@ -323,19 +323,19 @@ namespace Caltafen
                     // Names and attributes are replaced in two passes, then keys that come out
                     // blank are dropped; when two keys resolve to the same name the later one
                     // wins.
-                    Dictionary<string, string> aaaa = new Dictionary<string, string>();
+                    Dictionary<string, string> replacedAttributes = new Dictionary<string, string>();
                     zelement.Name = replaceMarks(context, element.Name);
                     foreach (KeyValuePair<string, string> kv in zelement.Attributes)
                     {
-                        aaaa[replaceMarks(context, kv.Key)] = replaceMarks(context, kv.Value);
+                        replacedAttributes[replaceMarks(context, kv.Key)] = replaceMarks(context, kv.Value);
                     }
                     zelement.Attributes.Clear();
-                    foreach (KeyValuePair<string, string> kv in aaaa)
+                    foreach (KeyValuePair<string, string> kv in replacedAttributes)
                     {
-                        string xaaa = replaceMarks(context, kv.Key);
-                        if (!string.IsNullOrWhiteSpace(xaaa))
+                        string attributeName = replaceMarks(context, kv.Key);
+                        if (!string.IsNullOrWhiteSpace(attributeName))
                         {
-                            zelement.Attributes[xaaa] = kv.Value;
+                            zelement.Attributes[attributeName] = kv.Value;
                         }
                     }
 

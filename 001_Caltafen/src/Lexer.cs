@@ -509,7 +509,7 @@ namespace Caltafen
       //Inicializa variables
       string temp = "";
       char c = '\0';
-      bool flg1 = false;
+      bool hayPunto = false;
       int pos = this.idx;
 
 
@@ -534,7 +534,7 @@ namespace Caltafen
       {
         temp += c;
         // The second dot is appended before the error, and idx is left on it for CharIndex.
-        if (flg1 && c == cPunto)
+        if (hayPunto && c == cPunto)
         {
           //Constante numérica mal formada, sale con código de error (1)
           pNumError = ERROR_CARACTER_INVALIDO;
@@ -543,7 +543,7 @@ namespace Caltafen
 
         if (c == cPunto)
         {
-          flg1 = true;
+          hayPunto = true;
         }
 
         idx++;

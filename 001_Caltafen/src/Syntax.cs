@@ -1184,7 +1184,7 @@ namespace Caltafen
             if (this.actualToken().Type != TypeOfTokens.Cadena)
                 Error(103);
             string f = this.actualToken().Token;
-            string i_t = "";
+            string includeTemplate = "";
             if(this.verSiguiente() != null && this.verSiguiente().Type == TypeOfTokens.Identificador)
             {
                 if(this.verSiguiente().Token.ToUpper() == "WITH")
@@ -1193,13 +1193,13 @@ namespace Caltafen
                         Error(130);
                     obtenerSiguiente();
                     obtenerSiguiente();
-                    i_t = this.actualToken().Token;
+                    includeTemplate = this.actualToken().Token;
                 }
                 else if (this.verSiguiente().Token.ToUpper() == "BUILD")
                 {
                     obtenerSiguiente();
                     // "@" marks BUILD, meaning the generator is run with empty template arguments.
-                    i_t = "@";
+                    includeTemplate = "@";
                 }
                 else
                 {
@@ -1218,9 +1218,9 @@ namespace Caltafen
             CopyPatterns(this.patterns, nv.patterns);
             CopyPaths(this.Paths, nv.Paths);
             CopyPaths(this.Paths, Document.Paths);
-            if(i_t != "")
+            if(includeTemplate != "")
             {
-                nv.Load(gt(f, i_t));
+                nv.Load(gt(f, includeTemplate));
                 nv.FileName = f;
             }
             else

@@ -246,7 +246,7 @@ namespace Caltafen
         {
             DataItem result = new DataItem();
             object[] parametros = null;
-            int etq = 0;
+            int idxArg = 0;
             object ret = null;
             EventGetFunction arg = new EventGetFunction();
 
@@ -265,22 +265,22 @@ namespace Caltafen
 
                     if (pExp.Type == DataTypes.Numeric)
                     {
-                        parametros[etq] = pExp.NumericValue;
+                        parametros[idxArg] = pExp.NumericValue;
                     }
                     else if (pExp.Type == DataTypes.String)
                     {
-                        parametros[etq] = pExp.StringValue;
+                        parametros[idxArg] = pExp.StringValue;
                     }
                     else if (pExp.Type == DataTypes.Null)
                     {
-                        parametros[etq] = null;
+                        parametros[idxArg] = null;
                     }
                     else
                     {
                         result.Error("Valor no válido");
                         return result;
                     }
-                    etq++;
+                    idxArg++;
                 }
             }
 
@@ -401,15 +401,15 @@ namespace Caltafen
 
         /// <summary>
         /// idx is shared with recursive calls so that a nested call consumes the tokens it
-        /// evaluates. When the next operator binds tighter (tipo &gt; tip), the right-hand side is
-        /// evaluated recursively first. Example: 2 + 3 * 4 recurses at 3, gives 12, then 14. With
-        /// rec set, meeting an operator that binds no tighter than the caller's ends the nested
-        /// call so the caller can continue.
+        /// evaluates. When the next operator binds tighter (prioridadSiguiente &gt; prioridad), the
+        /// right-hand side is evaluated recursively first. Example: 2 + 3 * 4 recurses at 3, gives
+        /// 12, then 14. With rec set, meeting an operator that binds no tighter than the caller's
+        /// ends the nested call so the caller can continue.
         /// </summary>
         private DataItem pEval(IList<ISymbol> E, ref int idx, bool rec)
         {
             DataItem izq = null, der = null, ar = null;
-            int tip, tipo;
+            int prioridad, prioridadSiguiente;
             Symbol sm = new Symbol();
 
             while (idx <= E.Count - 1)
@@ -440,7 +440,7 @@ namespace Caltafen
                     return izq;
                 }
                 sm = (Symbol)E[idx];
-                tip = prioridadop(sm.SymbolString);
+                prioridad = prioridadop(sm.SymbolString);
                 idx = idx + 1;
                 // Checks for a following operator two positions ahead: one position is the right
                 // operand, the next the operator after it.
@@ -448,11 +448,11 @@ namespace Caltafen
                 {
                     // The cast assumes the symbol after the right operand is a Symbol with an
                     // operator string.
-                    tipo = prioridadop(((Symbol)E[idx + 1]).SymbolString);
-                    if (tipo > tip)
+                    prioridadSiguiente = prioridadop(((Symbol)E[idx + 1]).SymbolString);
+                    if (prioridadSiguiente > prioridad)
                     {
                         int piso = pisoRec;
-                        pisoRec = tip;
+                        pisoRec = prioridad;
                         der = pEval(E, ref idx, true);
                         pisoRec = piso;
                     }
@@ -463,7 +463,7 @@ namespace Caltafen
                         // caller's means this call must return after applying the current
                         // operator, leaving idx on the right operand. The caller's idx + 1 then
                         // moves past it.
-                        if (tipo <= pisoRec && rec)
+                        if (prioridadSiguiente <= pisoRec && rec)
                         {
                             ar = operacion(izq, der, sm);
                             break;
