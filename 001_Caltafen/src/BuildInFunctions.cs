@@ -62,7 +62,7 @@ namespace Caltafen
             {
                 Console.Write((e.Parameters[0] ?? "").ToString());
             }
-            e.ReturnValue = context.CreateStringDataItem((Console.ReadLine() ?? "").ToString());
+            e.ReturnValue = context.CreateStringDataItem(Console.ReadLine() ?? "");
             e.Done = true;
         }
 
@@ -82,7 +82,7 @@ namespace Caltafen
             {
                 if (e.Parameters.Count == 1)
                 {
-                    scriptResult = Program.Run(e.Parameters[0].ToString(), "", (object)null);
+                    scriptResult = Program.Run(e.Parameters[0].ToString(), "", null);
                 }
                 else
                 {

@@ -16,11 +16,10 @@ namespace Caltafen
             if (!element.Attributes.ContainsKey("file"))
                 throw new Exception("Sentencia 'include' debe indicar el archivo");
             // The raw attribute is checked first. The evaluated name is checked again below.
-            String file = (element.Attributes["file"] ?? "").ToString();
+            String file = element.Attributes["file"] ?? "";
             if (string.IsNullOrWhiteSpace(file))
                 throw new Exception("Debe indicar el nombre de archivo a incluir");
-            DataItem expre = context.Eval(file);
-            String expname = expre.StringValue;
+            String expname = context.Eval(file).StringValue;
 
             // This re-checks the raw text, not expname, so an expression that evaluates to empty
             // reaches LoadFile.
@@ -177,7 +176,7 @@ namespace Caltafen
             if (context.NameSpaceStack.Count < 1)
                 throw new Exception("Solo puede usarse la sentencia 'namespace' dentro de un bloque 'program', 'module', 'codeblock' o 'function'");
 
-            String nms = (element.Attributes["name"] ?? "").ToString().Trim();
+            String nms = (element.Attributes["name"] ?? "").Trim();
             // Each namespace is added once to the 'usings' of the innermost block.
             if(!context.NameSpaceStack.Peek().usings.Contains(nms))
                 context.NameSpaceStack.Peek().usings.Add(nms);
@@ -194,8 +193,8 @@ namespace Caltafen
             if (context.NameSpaceStack.Count < 1)
                 throw new Exception("Solo puede usarse la sentencia 'alias' dentro de un bloque 'program', 'module' o 'codeblock'");
 
-            String fullname = (element.Attributes["fullname"] ?? "").ToString().Trim();
-            String shortname = (element.Attributes["shortname"] ?? "").ToString().Trim();
+            String fullname = (element.Attributes["fullname"] ?? "").Trim();
+            String shortname = (element.Attributes["shortname"] ?? "").Trim();
 
             if (string.IsNullOrEmpty(fullname) || string.IsNullOrEmpty(shortname))
                 throw new Exception("Debe definir el nombre completo y largo en una sentencia 'alias'");
@@ -211,7 +210,7 @@ namespace Caltafen
 
             if (element.Attributes.ContainsKey("name"))
             {
-                String nms = (element.Attributes["name"] ?? "").ToString();
+                String nms = element.Attributes["name"] ?? "";
                 if (!string.IsNullOrWhiteSpace(nms))
                 {
                     ns.name = "@global";
@@ -766,7 +765,7 @@ namespace Caltafen
                         throw new Exception("Elemento no permitido dentro de un bloque 'text'");
                 }
             }
-            Interpreter.CreateVar(context, element.Attributes["var"], (object)(data ?? "").Trim());
+            Interpreter.CreateVar(context, element.Attributes["var"], (data ?? "").Trim());
         }
         #endregion
 
@@ -1294,7 +1293,7 @@ namespace Caltafen
                         context.SetObject(varName,baseObj[key]);
                     break;
                 case '$':
-                    Interpreter.CreateVar(context, varName, (object)(baseObj[key] ?? "").ToString());
+                    Interpreter.CreateVar(context, varName, (baseObj[key] ?? "").ToString());
                     break;
                 case '#':
                     Interpreter.CreateVar(context, varName, Convert.ToDecimal(baseObj[key] ?? 0.0m));

@@ -379,7 +379,7 @@ namespace Caltafen
                     break;
             }
 
-            PropertyInfo m = ((Type)obj.GetType()).GetProperty(propertyName);
+            PropertyInfo m = obj.GetType().GetProperty(propertyName);
             if (m == null)
                 throw new Exception("No existe la propiedad '" + propertyName + "'");
 
@@ -436,7 +436,7 @@ namespace Caltafen
                 }
             }
 
-            PropertyInfo m = ((Type)obj.GetType()).GetProperty(propertyName);
+            PropertyInfo m = obj.GetType().GetProperty(propertyName);
             if (m == null)
                 throw new Exception("No existe la propiedad '" + propertyName + "'");
 

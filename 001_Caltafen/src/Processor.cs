@@ -425,7 +425,7 @@ namespace Caltafen
         {
           if (i < text.Length - 1)
           {
-            if (text[i + 1] == Mark || text[i + 1] == '<')
+            if (text[i + 1] == Mark || text[i + 1] == openBlock)
             {
               int j = 1;
               // The bound is checked before the text index; a marker with no closing ">" is left as

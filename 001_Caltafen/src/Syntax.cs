@@ -165,13 +165,12 @@ namespace Caltafen
             Tokens = l.Tokens();
             if (Tokens == null)
             {
-                var ex = new DKLException(l.ErrorMessage)
+                throw new DKLException(l.ErrorMessage)
                 {
                     Fatal = true,
                     DKLErrorCode = l.ErrorCode,
                     Position = l.CharIndex
                 };
-                throw ex;
             }
         }
 

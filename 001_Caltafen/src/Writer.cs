@@ -77,10 +77,9 @@ namespace Caltafen
         internal static string encodeCStr(string s)
         {
             string r = "";
-            string s2 = s;
-            for (int n = 0; n < s2.Length; n++)
+            for (int n = 0; n < s.Length; n++)
             {
-                char c = s2[n];
+                char c = s[n];
                 switch (c)
                 {
                     case '\n':

@@ -85,7 +85,7 @@ namespace Caltafen
 						TN = VerSiguiente();
 						if (TN != null)
 						{
-							if (TN.Type == TypeOfTokens.Operador && TN.Token == "(")
+							if (TN.Type == TypeOfTokens.Operador && TN.Token == cParentesisAbre)
 							{
 								NewNode = new Function(token.Token);
 								((Function)NewNode).Args = obtiene_argumentos();

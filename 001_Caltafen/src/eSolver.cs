@@ -257,7 +257,7 @@ namespace Caltafen
                 {
                     // Each argument is a whole sub-tree; anything other than numeric, string or
                     // null ends the call with an error.
-                    DataItem pExp = asignar((ISymbol)exp);
+                    DataItem pExp = asignar(exp);
                     if (pExp.IsError)
                     {
                         return pExp;
@@ -608,8 +608,8 @@ namespace Caltafen
                                 try
                                 {
                                     bool izBool = false, deBool = false;
-                                    izBool = !(Convert.ToDecimal(izq.NumericValue) == 0);
-                                    deBool = !(Convert.ToDecimal(der.NumericValue) == 0);
+                                    izBool = !(izq.NumericValue == 0);
+                                    deBool = !(der.NumericValue == 0);
                                     if (izBool || deBool)
                                     {
                                         res.NumericValue = 1M;
@@ -628,8 +628,8 @@ namespace Caltafen
                                 try
                                 {
                                     bool izBool = false, deBool = false;
-                                    izBool = !(Convert.ToDecimal(izq.NumericValue) == 0);
-                                    deBool = !(Convert.ToDecimal(der.NumericValue) == 0);
+                                    izBool = !(izq.NumericValue == 0);
+                                    deBool = !(der.NumericValue == 0);
                                     if (izBool && deBool)
                                     {
                                         res.NumericValue = 1M;
