@@ -187,7 +187,7 @@ namespace Caltafen
                 case 103:
                     throw new DKLException(id, LineNumber, true, $"Error de sintaxis [{FileName}] [103] - Se esperaba después de la palabra reservada 'include' una cadena con el URI del archivo a incluir");
                 case 104:
-                    throw new DKLException(id, LineNumber, true, $"Error de sintaxis [{FileName}] [{id}] - Se esperaba el identificador de codificación 'UTF7', 'UTF8', 'UTF32', 'UNICODE', 'ASCII' o 'INDIANUNICODE'");
+                    throw new DKLException(id, LineNumber, true, $"Error de sintaxis [{FileName}] [{id}] - Se esperaba el identificador de codificación 'UTF7', 'UTF8', 'UTF32', 'UNICODE', 'ASCII' o 'ENDIANUNICODE'");
                 case 105:
                     throw new DKLException(id, LineNumber, true, $"Error de sintaxis [{FileName}] [{id}] - Instrucción 'def' sin completar");
                 case 106:
