@@ -145,7 +145,7 @@ namespace talnoza.RIA {
         private void setRegistryKey(RegistryTree tree, string key, string subkey, System.Int32 value){
             try {
                 RegistryKey rk;
-                if ( (int)tree == (int)RegistryTree.currentUser) {
+                if (tree == RegistryTree.currentUser) {
 					rk = Registry.CurrentUser.CreateSubKey(key);
 				} else {
                     rk = Registry.LocalMachine.OpenSubKey(key, true);

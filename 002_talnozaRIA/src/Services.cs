@@ -104,9 +104,9 @@ namespace talnoza.RIA{
             loadLevel lvl;
             try {
                 // propagar error si no podemos convertir la opcion usada 
-                lvl = (string.IsNullOrEmpty(LoadLevel)) ? (loadLevel)loadLevel.Advanced : (loadLevel)loadLevel.Parse(typeof(loadLevel),LoadLevel);
+                lvl = (string.IsNullOrEmpty(LoadLevel)) ? loadLevel.Advanced : (loadLevel)loadLevel.Parse(typeof(loadLevel),LoadLevel);
             } catch (Exception) {
-                lvl = (loadLevel)loadLevel.Advanced;
+                lvl = loadLevel.Advanced;
             }
 
             try {

@@ -58,7 +58,7 @@ namespace talnoza.winShellAPI
                     return null;
                 // Assumes the grid is bound to a DataTable, so each bound item is a DataRowView;
                 // FieldList is passed on to limit which fields are copied.
-                return DataServices.RowToDictionary((DataRow)((DataRowView)CurrentRow.DataBoundItem).Row, this.FieldList);
+                return DataServices.RowToDictionary(((DataRowView)CurrentRow.DataBoundItem).Row, this.FieldList);
             }
         }
 

@@ -42,9 +42,7 @@ namespace talnoza.winShellAPI
 
                 if (!_Forms.ContainsKey(uri))
                 {
-                    Form frmTalnozaWebView = mw.ShowBrowser(uri);
-
-                    AddForm(uri, frmTalnozaWebView);
+                    AddForm(uri, mw.ShowBrowser(uri));
                     
                     _Forms[uri].Name = uri;
                     MainWindow.AddMDIForm(_Forms[uri]);
@@ -73,7 +71,7 @@ namespace talnoza.winShellAPI
             {
                 WindowSettings ws = new WindowSettings();
                 ws.Title = title;
-                this.AddForm(id, (Form)new RIAWindow(ws));
+                this.AddForm(id, new RIAWindow(ws));
                 _Forms[id].Name = id;
                 if (icon != null)
                 {

@@ -113,9 +113,9 @@ namespace talnoza.Login
             try
             {
                 memoryStream = new MemoryStream();
-                connection.Serializer.Serialize((Stream) memoryStream, (object) this);
+                connection.Serializer.Serialize(memoryStream, this);
                 memoryStream.Seek(0L, SeekOrigin.Begin);
-                streamReader = new StreamReader((Stream) memoryStream);
+                streamReader = new StreamReader(memoryStream);
                 return streamReader.ReadToEnd();
             }
             finally
@@ -129,8 +129,8 @@ namespace talnoza.Login
 
         public static bool Deserialize(string input, out connection obj, out Exception exception)
         {
-            exception = (Exception)null;
-            obj = (connection)null;
+            exception = null;
+            obj = null;
             try
             {
                 obj = connection.Deserialize(input);
@@ -145,7 +145,7 @@ namespace talnoza.Login
 
         public static bool Deserialize(string input, out connection obj)
         {
-            Exception exception = (Exception)null;
+            Exception exception = null;
             return connection.Deserialize(input, out obj, out exception);
         }
 
@@ -155,7 +155,7 @@ namespace talnoza.Login
             try
             {
                 stringReader = new StringReader(input);
-                return (connection)connection.Serializer.Deserialize(XmlReader.Create((TextReader)stringReader));
+                return (connection)connection.Serializer.Deserialize(XmlReader.Create(stringReader));
             }
             finally
             {
@@ -171,7 +171,7 @@ namespace talnoza.Login
 
         public virtual bool SaveToFile(string fileName, out Exception exception)
         {
-            exception = (Exception)null;
+            exception = null;
             try
             {
                 this.SaveToFile(fileName);
@@ -204,8 +204,8 @@ namespace talnoza.Login
 
         public static bool LoadFromFile(string fileName, out connection obj, out Exception exception)
         {
-            exception = (Exception)null;
-            obj = (connection)null;
+            exception = null;
+            obj = null;
             try
             {
                 obj = connection.LoadFromFile(fileName);
@@ -220,7 +220,7 @@ namespace talnoza.Login
 
         public static bool LoadFromFile(string fileName, out connection obj)
         {
-            Exception exception = (Exception)null;
+            Exception exception = null;
             return connection.LoadFromFile(fileName, out obj, out exception);
         }
 
@@ -231,7 +231,7 @@ namespace talnoza.Login
             try
             {
                 fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                streamReader = new StreamReader((Stream) fileStream);
+                streamReader = new StreamReader(fileStream);
                 string input = streamReader.ReadToEnd();
                 streamReader.Close();
                 fileStream.Close();

@@ -172,7 +172,7 @@ namespace talnoza.Connections
                             log.AddLine("-> " + sql);
                             LogSql.AddLine("-> " + sql);
                             lblMsg1.Text = sql;
-                            Query qe = (Query)acc.getDataQuery();
+                            Query qe = acc.getDataQuery();
                             acc.Engine.SQLdictionary.add(q_name, sql);
                             // Cleared before each command so a previous failure is not reported
                             // again; errors are detected through LastException, not exceptions.
