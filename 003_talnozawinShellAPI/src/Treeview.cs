@@ -175,7 +175,7 @@ namespace talnoza.winShellAPI
 
         private void fillNode(Dictionary<string, TreeNode> dic, IDictionary<string, object> rec)
         {
-            TreeNodeType tipo = IsNodeType(rec);
+            TreeNodeType tipo = FindNodeType(rec);
             if (tipo == null)
             {
                 TreeNode t = new TreeNode(rec.ToString(), UnknowNodeImage, UnknowNodeSelectedImage);
@@ -302,7 +302,7 @@ namespace talnoza.winShellAPI
             col.Add(t);
         }
 
-        private TreeNodeType IsNodeType(object obj)
+        private TreeNodeType FindNodeType(object obj)
         {
             foreach (TreeNodeType tipo in this.NodeTypes)
             {

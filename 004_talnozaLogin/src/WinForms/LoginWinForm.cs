@@ -18,7 +18,7 @@ namespace talnoza.Login.WinForms
     {
         ToolTip tpMsg = new ToolTip();
         int Attempt = 0;
-        string tmp = "";
+        string qualifiedName = "";
         string currentID = "";
 
         private IContainer components;
@@ -188,10 +188,10 @@ namespace talnoza.Login.WinForms
                
                 if (ConnectionManager.cnnOption.type == cnn_type.db)
                 {
-                    tmp = cboConetions.Text + "@" + ConnectionManager.CnnSettings.application;
+                    qualifiedName = cboConetions.Text + "@" + ConnectionManager.CnnSettings.application;
                     if (!string.IsNullOrEmpty(ConnectionManager.cnnOption.assembly) && !string.IsNullOrEmpty(ConnectionManager.cnnOption.@class))
                     {
-                        ConnectionManager.pServices = GetIsVrAssembly(ConnectionManager.cnnOption.assembly, ConnectionManager.cnnOption.@class);
+                        ConnectionManager.pServices = CreateServicesFromAssembly(ConnectionManager.cnnOption.assembly, ConnectionManager.cnnOption.@class);
                     }
                     else
                     {
@@ -200,10 +200,10 @@ namespace talnoza.Login.WinForms
                 }
                 else
                 {
-                    tmp = txtCuenta.Text + '@' + txtServer.Text;
+                    qualifiedName = txtCuenta.Text + '@' + txtServer.Text;
                     if (!string.IsNullOrEmpty(ConnectionManager.cnnOption.assembly) && !string.IsNullOrEmpty(ConnectionManager.cnnOption.@class))
                     {
-                        ConnectionManager.pServices = GetIsVrAssembly(ConnectionManager.cnnOption.assembly, ConnectionManager.cnnOption.@class);
+                        ConnectionManager.pServices = CreateServicesFromAssembly(ConnectionManager.cnnOption.assembly, ConnectionManager.cnnOption.@class);
                     }
                     else
                     {
@@ -212,9 +212,9 @@ namespace talnoza.Login.WinForms
                 }
                 ConnectionManager.pServices.UseHashMD5Unicode = ConnectionManager.cnnOption.uhash;
                 if (this.Attempt == 0 && !string.IsNullOrWhiteSpace(ConnectionManager.proposeUserId) && this.txtUser.Text == ConnectionManager.proposeUserName)
-                    ConnectionManager.pServices.Connect(tmp, ConnectionManager.proposeUserId, this.txtPwd.Text);
+                    ConnectionManager.pServices.Connect(qualifiedName, ConnectionManager.proposeUserId, this.txtPwd.Text);
                 else
-                    ConnectionManager.pServices.Connect(tmp, this.txtUser.Text, this.txtPwd.Text);
+                    ConnectionManager.pServices.Connect(qualifiedName, this.txtUser.Text, this.txtPwd.Text);
 
                 //Actualiza la variables de trabajo
                 ConnectionManager.pServer = txtServer.Text;
@@ -285,20 +285,20 @@ namespace talnoza.Login.WinForms
             return Application.StartupPath;
         }
 
-        IServices GetIsVrAssembly(string sAssembly, string sClass)
+        IServices CreateServicesFromAssembly(string sAssembly, string sClass)
         {
-            string IFile_ = (Path.IsPathRooted(sAssembly)) ? sAssembly : Path.Combine(GetPathAppMain(), sAssembly);
-            if (!File.Exists(IFile_))
+            string assemblyFile = (Path.IsPathRooted(sAssembly)) ? sAssembly : Path.Combine(GetPathAppMain(), sAssembly);
+            if (!File.Exists(assemblyFile))
             {
-                IFile_ = Path.Combine(GetPathAppMain(), sAssembly);
-                if (!File.Exists(IFile_))
+                assemblyFile = Path.Combine(GetPathAppMain(), sAssembly);
+                if (!File.Exists(assemblyFile))
                 {
-                    IFile_ = Path.Combine(GetPathAppLocal(), sAssembly);
-                    if (!File.Exists(IFile_)) throw new Exception("El ensamblado '" + sAssembly + "' no existe");
+                    assemblyFile = Path.Combine(GetPathAppLocal(), sAssembly);
+                    if (!File.Exists(assemblyFile)) throw new Exception("El ensamblado '" + sAssembly + "' no existe");
                 }
             }
             // Cargo la librería del caso
-            Assembly asm = Assembly.LoadFile(IFile_);
+            Assembly asm = Assembly.LoadFile(assemblyFile);
             // load the class by name
             Type t = asm.GetType(sClass);
             return (IServices)Activator.CreateInstance(t, ConnectionManager.ieIDriver);

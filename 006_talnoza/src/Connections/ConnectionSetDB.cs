@@ -54,7 +54,7 @@ namespace talnoza.Connections
                     Driver.Access.setDB(NameDataBase);
             }
 
-            Definition Def = (Definition) Driver.Access.getDataDefinition();
+            Definition Def = Driver.Access.getDataDefinition();
 
             // The three tables are created in one transaction, in the order AppDB, CnnDB, DicDB; a
             // failure on any of them rolls back and throws.
@@ -379,7 +379,7 @@ namespace talnoza.Connections
             P.add("App", AppName);
 
             // Column 0 holds the engine name and column 1 the dictionary text.
-            DataTable Tb = (DataTable) Driver.Query.datatable("sys_60E6A953EDF3437BB1D9AAC11474C17C", P);
+            DataTable Tb = Driver.Query.datatable("sys_60E6A953EDF3437BB1D9AAC11474C17C", P);
             Dictionary<string,string> Dictionaries = new Dictionary<string,string>();
 
             // A null table or one with no rows gives an empty dictionary rather than null.
@@ -415,13 +415,12 @@ namespace talnoza.Connections
             P.add("App", AppName);
             // A null scalar becomes 0, and 0 or less means the application was not found (error
             // 8).
-            int App = (int?) Driver.Query.scalar("sys_339D3939CA2D4CF19D0D8139A02D9E81", P) ?? 0;
-            if(App <= 0)
+            int appPk = (int?) Driver.Query.scalar("sys_339D3939CA2D4CF19D0D8139A02D9E81", P) ?? 0;
+            if(appPk <= 0)
                 setError(8, true); // La app no se encuentra en el repositorio
 
-            // From here on "App" holds the numeric key, not the name.
             P.clear();
-            P.add("App", App);
+            P.add("App", appPk);
 
             //Se comienza a eliminar
             Driver.Access.LastException.Exception = null;
@@ -677,7 +676,7 @@ namespace talnoza.Connections
             List<string> names = new List<string>();
 
             // A null reader gives an empty list; the reader is closed once all rows are read.
-            var R = (IDataReader) Driver.Query.rowset("sys_5952B004B36542578302C52C03CD5159", null);
+            var R = Driver.Query.rowset("sys_5952B004B36542578302C52C03CD5159", null);
             if (R != null)
                 while (R.Read())
                     names.Add(R[0].ToString());
@@ -707,7 +706,7 @@ namespace talnoza.Connections
             Parameters P = new Parameters();
             P.add("App", DBApp.sys_pk);
             // Each row's first column is added to the list as it stands.
-            var R = (IDataReader)Driver.Query.rowset("sys_E6C3F266745E4AC08326115120DD905D", P);
+            var R = Driver.Query.rowset("sys_E6C3F266745E4AC08326115120DD905D", P);
             List<string> names = new List<string>();
 
             if (R != null)
@@ -733,7 +732,7 @@ namespace talnoza.Connections
 
             // Lists the engine type names found in the repository; a null reader gives an empty
             // list.
-            var R = (IDataReader) Driver.Query.rowset("sys_A85387CE9D4349FE9CBA3EA4025EA2B0", null);
+            var R = Driver.Query.rowset("sys_A85387CE9D4349FE9CBA3EA4025EA2B0", null);
             if (R != null)
                 while (R.Read())
                     names.Add(R[0].ToString());
@@ -819,7 +818,7 @@ namespace talnoza.Connections
             //Obtener información de la conexión particular
             if (!string.IsNullOrEmpty(CnnName))
             {
-                DT = (DataTable)Driver.Query.datatable("sys_5DC54612A3FD47C7969B282F530A8002", P);
+                DT = Driver.Query.datatable("sys_5DC54612A3FD47C7969B282F530A8002", P);
                 if (DT != null)
                     if (DT.Rows.Count > 0)
                     {

@@ -483,11 +483,11 @@ namespace talnoza.Connections
             if (Repo == null)
                 setError(7, true);
 
-            List<String> App = new List<string>();
+            List<String> names = new List<string>();
             if (Repo.Applications != null)
-                foreach (AppItem Applis in Repo.Applications)
-                    App.Add(Applis.Name);
-            return App;
+                foreach (AppItem app in Repo.Applications)
+                    names.Add(app.Name);
+            return names;
             }
 
         public IList<string> Connections(string AppName)
@@ -499,11 +499,11 @@ namespace talnoza.Connections
             AppItem App = Repo.Get(AppName);
             if (App == null)
                 setError(8, true);
-            List<String> Cnn = new List<string>();
+            List<String> names = new List<string>();
             if (App.Connections != null)
-                foreach (CnnItem Cnnn in App.Connections)
-                    Cnn.Add(Cnnn.Name);
-            return Cnn;
+                foreach (CnnItem cnn in App.Connections)
+                    names.Add(cnn.Name);
+            return names;
             }
 
         public IList<string> EngineTypes()

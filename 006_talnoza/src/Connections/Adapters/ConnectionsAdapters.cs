@@ -306,9 +306,9 @@ namespace talnoza.Connections.Adapters
             catch (System.Reflection.ReflectionTypeLoadException exc)
             {
                 string smsg = "";
-                foreach (Exception edocs in exc.LoaderExceptions)
+                foreach (Exception loaderException in exc.LoaderExceptions)
                 {
-                    smsg += edocs.Message + "\r\n";
+                    smsg += loaderException.Message + "\r\n";
                 }
                 throw new Exception(smsg);
             }
