@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Talnoza.TableroFiscal;
 
 // =========================================================================
-// COBERTURA (v1.0.3) - PLAN.md 5
+// COBERTURA (v1.0.3)
 // "Cada RFC tiene una sola pregunta: ¿lo tengo completo?", y cada mes del
 // ejercicio sabe DOS cosas distintas:
 //   metadata = cuántos CFDI tiene el SAT en ese mes
@@ -117,7 +117,7 @@ public static class Cobertura
                 var faltantes = lista.Where(d => d.st == "vigente" && !d.x).ToList();
                 celda.faltan     = faltantes.Count;
                 // el faltante se reclasifica por lo que el SAT ya dijo sobre
-                // cada UUID (PLAN.md 5.4): "no disponible" no se reintenta y no
+                // cada UUID: "no disponible" no se reintenta y no
                 // cuenta como pendiente; un folio o día específico SÍ está en
                 // recuperación
                 foreach (var d in faltantes)
@@ -204,8 +204,8 @@ public static class Cobertura
         return cob;
     }
 
-    // Cuántos CFDI tiene cada día de un mes, para ofrecer "Traer el día"
-    // (PLAN.md 4.2). Solo lo vigente sin XML cuenta en el faltante
+    // Cuántos CFDI tiene cada día de un mes, para ofrecer "Traer el día".
+    // Solo lo vigente sin XML cuenta en el faltante
     public static List<DiaCobertura> Dias(List<DocVisor> docs, string mes) =>
         docs.Where(d => d.mes == mes && d.f.Length >= 10)
             .GroupBy(d => d.f[..10]).OrderBy(g => g.Key)
@@ -225,7 +225,7 @@ public static class Cobertura
             }).ToList();
 
     // Si un mes ya tiene su metadata completa, pedirlo de nuevo solo pierde
-    // cupo (PLAN.md 7.1)
+    // cupo
     public static (bool ok, string por_que) PuedePriorizar(CoberturaRfc c, string mes)
     {
         // A month counts as done only with metadata present and nothing missing. A month not yet

@@ -4,7 +4,7 @@ using System.Text;
 namespace Talnoza.TableroFiscal;
 
 // =========================================================================
-// CONFIG (PLAN-AUTORECOVERY 13.14) - config.json en la carpeta de datos
+// CONFIG - config.json en la carpeta de datos
 //
 // La fuente del endpoint es la URL del portal donde el cliente genera su
 // licencia; la extension (.dkl) se agrega al nombre del servicio.
@@ -30,7 +30,7 @@ public sealed class ConfigUrls
     public string Licencias { get; set; } = "https://portal.tablero.example/tablero/v1/";
     public string Extension { get; set; } = ".dkl";
     public string Actualizacion { get; set; } = "https://assets.tablero.example/installer/tablerofiscal.json";
-    // los atajos (PLAN.md 2.2): una URL por destino
+    // los atajos: una URL por destino
     public string Nube            { get; set; } = "https://go.tablero.example/tf-nube";
     public string CfdiExplorer    { get; set; } = "https://go.tablero.example/tf-cfdi-explorer";
     public string Ventas          { get; set; } = "https://go.tablero.example/tf-ventas";
@@ -38,7 +38,7 @@ public sealed class ConfigUrls
     public string PortalCasos     { get; set; } = "https://go.tablero.example/tf-caso-factura";
 }
 
-// Una cuenta de correo con la que se respaldan los XML recibidos (v1.0.17 PLAN.md 12).
+// Una cuenta de correo con la que se respaldan los XML recibidos (v1.0.17).
 // La contraseña va protegida con DPAPI de ESTA MÁQUINA: la comparte el equipo
 // entero, no solo el usuario que la capturó
 public sealed class ConfigImap
@@ -56,7 +56,7 @@ public sealed class ConfigImap
     public bool Activa { get; set; } = true;
 }
 
-// La marca que se escribe en el encabezado de los avisos por correo (PLAN.md 13.12)
+// La marca que se escribe en el encabezado de los avisos por correo
 public sealed class ConfigMarca
 {
     public string Nombre { get; set; } = "";
@@ -67,10 +67,10 @@ public sealed class Config
 {
     public int    Version { get; set; } = 1;
     public string CarpetaReportes { get; set; } = "";
-    // PLAN-AUTORECOVERY 13.14: raiz del almacen. Vacio = predeterminado
+    // raiz del almacen. Vacio = predeterminado
     public string Raiz { get; set; } = "";
     public string DescargaSat { get; set; } = "";
-    // PLAN-AUTORECOVERY 13.8: descargas simultáneas, entre 1 y 3
+    // descargas simultáneas, entre 1 y 3
     public int MaxParalelo { get; set; } = 3;
 
     public ConfigSmtp Smtp { get; set; } = new();
@@ -83,13 +83,13 @@ public sealed class Config
     // por omisión SÍ se descargan los XML de Retenciones
     public bool DescargarRetenciones { get; set; } = true;
 
-    // PLAN.md 12.11: la lista de categorias; se puede editar
+    // la lista de categorias; se puede editar
     public List<string> Categorias { get; set; } = [..Notas.CategoriasPredeterminadas];
 
-    // PLAN.md 12: cuentas de correo por IMAP, cada una con su contraseña protegida
+    // cuentas de correo por IMAP, cada una con su contraseña protegida
     public List<ConfigImap> CuentasImap { get; set; } = [];
 
-    // PLAN-AUTORECOVERY 12.2.30: las columnas activas del Visor, por KEY, en su orden
+    // las columnas activas del Visor, por KEY, en su orden
     // de izquierda a derecha. Vacío = las visibles por defecto
     public List<string> ColumnasVisor { get; set; } = [];
     public bool MostrarPromociones { get; set; } = true;
@@ -98,10 +98,10 @@ public sealed class Config
     public int MaxEstatusDiario { get; set; }
 
 
-    // La raiz que de verdad se usa (PLAN-AUTORECOVERY 13.15): la guardada o
+    // La raiz que de verdad se usa: la guardada o
     // la predeterminada
     public string RaizEfectiva => string.IsNullOrWhiteSpace(Raiz) ? Rutas.RaizPredeterminada : Raiz;
-    // Dónde caen los reportes (PLAN.md 12.5): el override guardado, o el default.
+    // Dónde caen los reportes: el override guardado, o el default.
     public string CarpetaReportesEfectiva => string.IsNullOrWhiteSpace(CarpetaReportes) ? Rutas.CarpetaReportesPredeterminada : CarpetaReportes;
 
     // La URL de un servicio: la raiz del portal, el nombre y la extension
