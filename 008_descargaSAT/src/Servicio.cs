@@ -317,11 +317,10 @@ namespace descargaSAT
             firma.SignedInfo.CanonicalizationMethod.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
             firma.SignedInfo.SignatureMethod = new SAT.Solicitud.SignatureMethodType();
             firma.SignedInfo.SignatureMethod.Algorithm = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
-            SAT.Solicitud.SignedInfoType signedInfo = firma.SignedInfo;
             SAT.Solicitud.ReferenceType referenceType = new SAT.Solicitud.ReferenceType();
             referenceType.Transforms = new SAT.Solicitud.TransformType[] { new SAT.Solicitud.TransformType() { Algorithm = "http://www.w3.org/2000/09/xmldsig#enveloped-signature" } };
             referenceType.DigestMethod = new SAT.Solicitud.DigestMethodType() { Algorithm = "http://www.w3.org/2000/09/xmldsig#sha1" };
-            signedInfo.Reference = referenceType;
+            firma.SignedInfo.Reference = referenceType;
             firma.SignedInfo.Reference.URI = "";
             firma.KeyInfo = new SAT.Solicitud.KeyInfoType()
             {
@@ -345,11 +344,10 @@ namespace descargaSAT
             firma.SignedInfo.CanonicalizationMethod.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
             firma.SignedInfo.SignatureMethod = new SAT.VerificaSolicitud.SignatureMethodType();
             firma.SignedInfo.SignatureMethod.Algorithm = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
-            SAT.VerificaSolicitud.SignedInfoType signedInfo = firma.SignedInfo;
             SAT.VerificaSolicitud.ReferenceType referenceType = new SAT.VerificaSolicitud.ReferenceType();
             referenceType.Transforms = new SAT.VerificaSolicitud.TransformType[] { new SAT.VerificaSolicitud.TransformType() { Algorithm = "http://www.w3.org/2000/09/xmldsig#enveloped-signature" } };
             referenceType.DigestMethod = new SAT.VerificaSolicitud.DigestMethodType() { Algorithm = "http://www.w3.org/2000/09/xmldsig#sha1" };
-            signedInfo.Reference = referenceType;
+            firma.SignedInfo.Reference = referenceType;
             firma.SignedInfo.Reference.URI = "";
             firma.KeyInfo = new SAT.VerificaSolicitud.KeyInfoType()
             {
@@ -391,12 +389,11 @@ namespace descargaSAT
             firma.SignedInfo.CanonicalizationMethod.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
             firma.SignedInfo.SignatureMethod = new SAT.Descarga.SignatureMethodType();
             firma.SignedInfo.SignatureMethod.Algorithm = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
-            SAT.Descarga.SignedInfoType signedInfo = firma.SignedInfo;
             SAT.Descarga.ReferenceType referenceType = new SAT.Descarga.ReferenceType();
             referenceType.Transforms = new SAT.Descarga.TransformType[] { new SAT.Descarga.TransformType() { Algorithm = "http://www.w3.org/2000/09/xmldsig#enveloped-signature" } };
             referenceType.DigestMethod = new SAT.Descarga.DigestMethodType() { Algorithm = "http://www.w3.org/2000/09/xmldsig#sha1" };
             referenceType.DigestValue = GenerarSHA1(simpleCanonical(data));
-            signedInfo.Reference = referenceType;
+            firma.SignedInfo.Reference = referenceType;
             firma.SignedInfo.Reference.URI = "";
             firma.SignatureValue = FirmarSHA1(simpleCanonical(envelope.Replace("@DigestValue", System.Convert.ToBase64String(firma.SignedInfo.Reference.DigestValue))), FIEL);
             firma.KeyInfo = new SAT.Descarga.KeyInfoType()

@@ -401,7 +401,7 @@ namespace descargaSAT
                 if (pa.HasValue) return F(pa.Value);
                 // Fallback for "/Date(...)/" strings. Escaping "/" lets JavaScriptSerializer read
                 // them as its date format.
-                try { v = Convert.ToDateTime(new JavaScriptSerializer().Deserialize<DateTime>("\"" + ((string)v).Replace("/", "\\/") + "\"")); }
+                try { v = new JavaScriptSerializer().Deserialize<DateTime>("\"" + ((string)v).Replace("/", "\\/") + "\""); }
                 catch (Exception) { return null; }
             }
             // UTC values are converted to local time so the signature matches the local times F
@@ -859,10 +859,10 @@ namespace descargaSAT
             string ruta = RutaMetadata(mes, tipo, tdc);
             // Existing records are merged by uuid, ignoring case. A new row replaces the old one
             // but keeps its status and cancellation date when the new row leaves them empty.
-            ArchivoMetadata ex = Json.Leer<ArchivoMetadata>(ruta);
-            if (ex.registros == null) ex.registros = new List<RegistroMetadata>();
+            ArchivoMetadata archivo = Json.Leer<ArchivoMetadata>(ruta);
+            if (archivo.registros == null) archivo.registros = new List<RegistroMetadata>();
             Dictionary<string, RegistroMetadata> dic = new Dictionary<string, RegistroMetadata>(StringComparer.OrdinalIgnoreCase);
-            foreach (var x in ex.registros) dic[x.Uuid] = x;
+            foreach (var x in archivo.registros) dic[x.Uuid] = x;
             foreach (var m in nuevos)
             {
                 RegistroMetadata previo;
@@ -885,10 +885,10 @@ namespace descargaSAT
                 }
                 dic[m.Uuid] = m;
             }
-            ex.version = 1; ex.rfc = _rfc; ex.tipo = NombreTipo(tdc, tipo); ex.mes = mes;
-            ex.actualizado = F(DateTime.Now); ex.solicitud = idSol;
-            ex.registros = dic.Values.OrderBy(m => m.FechaEmision).ThenBy(m => m.Uuid).ToList();
-            Json.Escribir(ruta, ex);
+            archivo.version = 1; archivo.rfc = _rfc; archivo.tipo = NombreTipo(tdc, tipo); archivo.mes = mes;
+            archivo.actualizado = F(DateTime.Now); archivo.solicitud = idSol;
+            archivo.registros = dic.Values.OrderBy(m => m.FechaEmision).ThenBy(m => m.Uuid).ToList();
+            Json.Escribir(ruta, archivo);
             // Returns the rows read, not the ones that were new, so a repeated package still adds
             // to the count.
             return nuevos.Count;
@@ -1121,12 +1121,12 @@ namespace descargaSAT
                     {
                         string ruta = RutaMetadata(mes, tipo, tdc);
                         if (!File.Exists(ruta)) continue;
-                        ArchivoMetadata ex;
-                        try { ex = Json.Leer<ArchivoMetadata>(ruta); }
-                        catch (Exception ex2) { _errores++; _log.Evento("metadata_ilegible", null, Path.GetFileName(ruta) + ": " + ex2.Message); continue; }
-                        if (ex.registros == null) continue;
+                        ArchivoMetadata archivo;
+                        try { archivo = Json.Leer<ArchivoMetadata>(ruta); }
+                        catch (Exception ex) { _errores++; _log.Evento("metadata_ilegible", null, Path.GetFileName(ruta) + ": " + ex.Message); continue; }
+                        if (archivo.registros == null) continue;
                         ConteoMes c = Conteo(tdc, tipo, mes);
-                        foreach (RegistroMetadata m in ex.registros)
+                        foreach (RegistroMetadata m in archivo.registros)
                         {
                             // Only status "1" counts as current. Any other value, empty included,
                             // is counted as cancelled and never requested.
@@ -1938,9 +1938,8 @@ namespace descargaSAT
                         }
                     }
                 }
-                ArchivoIndice ex = new ArchivoIndice { rfc = _rfc, mes = mes, actualizado = F(DateTime.Now),
-                    cfdi = uuids.Values.OrderBy(r => r.fecha).ThenBy(r => r.uuid).ToList() };
-                Json.Escribir(Path.Combine(RutaMes(mes), "indice.json"), ex);
+                Json.Escribir(Path.Combine(RutaMes(mes), "indice.json"), new ArchivoIndice { rfc = _rfc, mes = mes, actualizado = F(DateTime.Now),
+                    cfdi = uuids.Values.OrderBy(r => r.fecha).ThenBy(r => r.uuid).ToList() });
             }
             catch (Exception ex) { _errores++; _log.Evento("indice_error", null, mes + ": " + ex.Message); }
         }

@@ -256,19 +256,19 @@ namespace descargaSAT
                 // verified rather than recorded again, keeping the original send date.
                 if (!File.Exists(fname))
                 {
-                    Dictionary<string, object> files = new Dictionary<string, object>();
-                    files["id"] = solicitud.IdSolicitud;
-                    files["fenvio"] = DateTime.Now;
-                    files["finicial"] = inicio;
-                    files["ffinal"] = final;
-                    files["tiposol"] = tiposolicitud == TipoSolicitud.Recibidos ? "Recibidos" : "Emitidos";
-                    files["tipodoc"] = tipodoc == TipoDocumento.CFDI ? "CFDI" : "CR";
-                    files["codsat"] = solicitud.CodEstatus;
-                    files["msgsat"] = solicitud.Mensaje;
-                    files["metadata"] = metadata;
-                    files["finicial_sat"] = inicio.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-                    files["ffinal_sat"] = efectivaSat.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-                    File.WriteAllText(fname, DesktopServices.JSONSerialize(files));
+                    Dictionary<string, object> props = new Dictionary<string, object>();
+                    props["id"] = solicitud.IdSolicitud;
+                    props["fenvio"] = DateTime.Now;
+                    props["finicial"] = inicio;
+                    props["ffinal"] = final;
+                    props["tiposol"] = tiposolicitud == TipoSolicitud.Recibidos ? "Recibidos" : "Emitidos";
+                    props["tipodoc"] = tipodoc == TipoDocumento.CFDI ? "CFDI" : "CR";
+                    props["codsat"] = solicitud.CodEstatus;
+                    props["msgsat"] = solicitud.Mensaje;
+                    props["metadata"] = metadata;
+                    props["finicial_sat"] = inicio.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                    props["ffinal_sat"] = efectivaSat.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                    File.WriteAllText(fname, DesktopServices.JSONSerialize(props));
                 }
                 else VerificarSolicitudSinCandado(solicitud.IdSolicitud, tiposolicitud);
             }
@@ -291,18 +291,18 @@ namespace descargaSAT
                 string fname = Path.Combine(Directorio, solicitud.IdSolicitud + ".sol");
                 if (!File.Exists(fname))
                 {
-                    Dictionary<string, object> files = new Dictionary<string, object>();
-                    files["id"] = solicitud.IdSolicitud;
-                    files["fenvio"] = DateTime.Now;
-                    files["tiposol"] = tiposolicitud == TipoSolicitud.Recibidos ? "Recibidos" : "Emitidos";
-                    files["tipodoc"] = "CFDI";
-                    files["codsat"] = solicitud.CodEstatus;
-                    files["msgsat"] = solicitud.Mensaje;
-                    files["metadata"] = false;
+                    Dictionary<string, object> props = new Dictionary<string, object>();
+                    props["id"] = solicitud.IdSolicitud;
+                    props["fenvio"] = DateTime.Now;
+                    props["tiposol"] = tiposolicitud == TipoSolicitud.Recibidos ? "Recibidos" : "Emitidos";
+                    props["tipodoc"] = "CFDI";
+                    props["codsat"] = solicitud.CodEstatus;
+                    props["msgsat"] = solicitud.Mensaje;
+                    props["metadata"] = false;
                     // The folio is saved trimmed and in upper case so it compares the same however
                     // the user typed it.
-                    files["folio"] = uuid.Trim().ToUpper();
-                    File.WriteAllText(fname, DesktopServices.JSONSerialize(files));
+                    props["folio"] = uuid.Trim().ToUpper();
+                    File.WriteAllText(fname, DesktopServices.JSONSerialize(props));
                 }
                 return solicitud.IdSolicitud;
             }
@@ -354,34 +354,34 @@ namespace descargaSAT
         void VerificarSolicitudSinCandado(string id, TipoSolicitud tipo)
         {
             string fname = Path.Combine(Directorio, id + ".sol");
-            Dictionary<string, object> files = null;
+            Dictionary<string, object> props = null;
             if (File.Exists(fname))
             {
                 // The default is CFDI; it becomes CR only when the stored tipodoc says so.
                 Servicio.TipoDocumento = TipoDocumento.CFDI;
-                files = DesktopServices.JSONDeserialize(File.ReadAllText(fname)) as Dictionary<string, object>;
+                props = DesktopServices.JSONDeserialize(File.ReadAllText(fname)) as Dictionary<string, object>;
                 // Once a request reports one or more CFDIs it is never queried again, so the
                 // stored result stays fixed.
-                if (files.ContainsKey("archivos") && files["archivos"] != null && Convert.ToInt32(files["archivos"]) > 0) return;
-                if (files.ContainsKey("tipodoc") && files["tipodoc"]!=null && files["tipodoc"].ToString().ToUpper() == "CR") Servicio.TipoDocumento = TipoDocumento.CR;
+                if (props.ContainsKey("archivos") && props["archivos"] != null && Convert.ToInt32(props["archivos"]) > 0) return;
+                if (props.ContainsKey("tipodoc") && props["tipodoc"]!=null && props["tipodoc"].ToString().ToUpper() == "CR") Servicio.TipoDocumento = TipoDocumento.CR;
             }
             else
             {
                 // A verification with no .sol file on disk creates one that holds only the id and
                 // the verification results.
-                files = new Dictionary<string, object>();
-                files["id"] = id;
+                props = new Dictionary<string, object>();
+                props["id"] = id;
             }
 
             Verifica.RespuestaVerificaSolicitudDescMasTercero s = Servicio.ConsultarSolicitud(ObtenerEFirma(), Servicio.TipoDocumento, RFC, id);
-            files["archivos"] = s.NumeroCFDIs;
-            files["paquetes"] = OneString(s.IdsPaquetes);
-            files["edosol"] = s.EstadoSolicitud;
-            files["codedosol"] = s.CodigoEstadoSolicitud;
-            files["codsat"] = s.CodEstatus;
-            files["msgsat"] = s.Mensaje;
-            files["fverif"] = DateTime.Now;
-            File.WriteAllText(fname, DesktopServices.JSONSerialize(files));
+            props["archivos"] = s.NumeroCFDIs;
+            props["paquetes"] = OneString(s.IdsPaquetes);
+            props["edosol"] = s.EstadoSolicitud;
+            props["codedosol"] = s.CodigoEstadoSolicitud;
+            props["codsat"] = s.CodEstatus;
+            props["msgsat"] = s.Mensaje;
+            props["fverif"] = DateTime.Now;
+            File.WriteAllText(fname, DesktopServices.JSONSerialize(props));
         }
 
         string OneString(string[] l)
