@@ -44,8 +44,7 @@ public static class Alertas
 
             // A missing or unreadable resultados.json gives a null node, and the opinion and
             // mailbox checks are then skipped for that taxpayer.
-            var cuenta = Path.Combine(baseDir, "datos", rfc, "resultados.json");
-            var nodo = Archivos.LeerNodo(cuenta);
+            var nodo = Archivos.LeerNodo(Path.Combine(baseDir, "datos", rfc, "resultados.json"));
 
             // Opinión de cumplimiento negativa
             if (nodo is not null)

@@ -280,11 +280,10 @@ public sealed partial class FormTablero
 						// upper-casing.
 						if (!System.Text.RegularExpressions.Regex.IsMatch(uuid, @"^[0-9A-F-]{36}$"))
 							throw new ArgumentException("UUID inválido");
-						var nats = Notas.Cargar(cfg.RaizEfectiva, rfcN);
-						var run = S(a, "nota");
+						var notasRfc = Notas.Cargar(cfg.RaizEfectiva, rfcN);
 						var cat = S(a, "categoria");
-						nats.Poner(uuid, run, cat);
-						nats.Guardar();
+						notasRfc.Poner(uuid, S(a, "nota"), cat);
+						notasRfc.Guardar();
 						// A new category is added to the saved list with whitespace trimmed.
 						if (cat != "" && !cfg.Categorias.Contains(cat))
 						{

@@ -154,15 +154,15 @@ public static class Importar
         { r.invalidos++; Razon(r, origen, "sin fecha de emisión"); return null; }
 
         // el del cliente puede venir en mayúsculas/minúsculas distintas al XML — quedar con el RFC del emisor si lo es
-        var contraparte = rfcs.FirstOrDefault(x => x.Equals(d.re, StringComparison.OrdinalIgnoreCase)) != null ? d.re
+        var rfcPropio = rfcs.FirstOrDefault(x => x.Equals(d.re, StringComparison.OrdinalIgnoreCase)) != null ? d.re
                           : rfcs.FirstOrDefault(x => x.Equals(d.rr, StringComparison.OrdinalIgnoreCase)) != null ? d.rr : null;
-        if (contraparte is null) { r.otro_rfc++; return null; }   // ajeno: no es de ninguno de los RFC
+        if (rfcPropio is null) { r.otro_rfc++; return null; }   // ajeno: no es de ninguno de los RFC
         // Folders are always named with the RFC in uppercase.
-        contraparte = contraparte.ToUpperInvariant();
+        rfcPropio = rfcPropio.ToUpperInvariant();
 
-        var emitidos = contraparte.Equals(d.re, StringComparison.OrdinalIgnoreCase);
+        var emitidos = rfcPropio.Equals(d.re, StringComparison.OrdinalIgnoreCase);
         var sub = d.doc == "retencion" ? Path.Combine("Retenciones", emitidos ? "Emitidas" : "Recibidas") : (emitidos ? "Emitidos" : "Recibidos");
-        var carpeta = Rutas.Dentro(raiz, contraparte, fecha.ToString("yyyy"), fecha.ToString("MM"), sub);
+        var carpeta = Rutas.Dentro(raiz, rfcPropio, fecha.ToString("yyyy"), fecha.ToString("MM"), sub);
         if (carpeta is null) { r.invalidos++; Razon(r, origen, "ruta inválida"); return null; }
 
         var arch = Path.Combine(carpeta, d.u + ".xml");
@@ -173,8 +173,8 @@ public static class Importar
 
         Archivos.EscribirBytes(arch, datos);
         r.importados++;
-        r.rfcs.Add(contraparte);
-        r.meses.Add(contraparte + "|" + fecha.ToString("yyyy-MM"));
+        r.rfcs.Add(rfcPropio);
+        r.meses.Add(rfcPropio + "|" + fecha.ToString("yyyy-MM"));
 
         // Failing to write this marker never undoes or fails the import.
         try { File.WriteAllText(Path.Combine(carpeta, "_refresh.view"), "CFDI Explorer, por favor actualiza la vista de esta carpeta. Gracias :)"); }

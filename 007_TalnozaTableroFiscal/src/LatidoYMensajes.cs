@@ -188,11 +188,11 @@ public static class Latido
                 if (r["avisos"] is JsonArray arr)
                     foreach (JsonNode? nodo in arr)
                     {
-                        string? aus = null, sej = null;
+                        string? paquete = null, firma = null;
                         // An entry whose "c" or "f" is not text passes nulls to Verificar instead
                         // of stopping the processing of the other notices.
-                        try { aus = nodo?["c"]?.GetValue<string>(); sej = nodo?["f"]?.GetValue<string>(); } catch { }
-                        Aviso? a = Avisos.Verificar(aus, sej, t, llave);
+                        try { paquete = nodo?["c"]?.GetValue<string>(); firma = nodo?["f"]?.GetValue<string>(); } catch { }
+                        Aviso? a = Avisos.Verificar(paquete, firma, t, llave);
                         if (a != null) avisos.Add(a);
                     }
                 Avisos.Mezclar(avisos, t);

@@ -39,8 +39,7 @@ public sealed class Orquestador
     /// <summary>Hay una vuelta corriendo (el lock existe y se refresca).</summary>
     public static bool Corriendo(string? baseDir = null)
     {
-        string baseDir0 = baseDir ?? Rutas.Base;
-        string lockPath = Path.Combine(baseDir0, "orquestador.lock");
+        string lockPath = Path.Combine(baseDir ?? Rutas.Base, "orquestador.lock");
         try
         {
             if (!File.Exists(lockPath)) return false;
@@ -256,11 +255,11 @@ public sealed class Orquestador
             string frenoLlenado = (string?)vuelta["freno_llenado"] ?? "";
             // Fill is still pending unless its stop flag was set today. A freno_llenado from an
             // earlier day no longer holds it back.
-            bool crea = llenado && frenoLlenado != hoy;
+            bool llenadoPendiente = llenado && frenoLlenado != hoy;
             // abiertas may be a non-integer JSON value. The cast throws in that case, and the
             // value is treated as 0.
             int abiertas = 0; try { abiertas = (int?)vuelta["abiertas"] ?? 0; } catch { }
-            return crea || abiertas > 0;
+            return llenadoPendiente || abiertas > 0;
         }
         catch { return false; }
     }
@@ -645,11 +644,11 @@ public sealed class Orquestador
         // después instaladas (SAT CFDI primero, luego cualquier descargaSAT.exe)
         foreach (var pf in new[] { Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.ProgramFiles })
         {
-            string bajo32 = Path.Combine(Environment.GetFolderPath(pf), "Talnoza");
-            if (!Directory.Exists(bajo32)) continue;
+            string dirTalnoza = Path.Combine(Environment.GetFolderPath(pf), "Talnoza");
+            if (!Directory.Exists(dirTalnoza)) continue;
             try
             {
-                candidatos.AddRange(Directory.EnumerateFiles(bajo32, "descargaSAT.exe",
+                candidatos.AddRange(Directory.EnumerateFiles(dirTalnoza, "descargaSAT.exe",
                         new EnumerationOptions { RecurseSubdirectories = true, MaxRecursionDepth = 3, IgnoreInaccessible = true })
                     .OrderByDescending(x => x.Contains("CFDI", StringComparison.OrdinalIgnoreCase)));
             }

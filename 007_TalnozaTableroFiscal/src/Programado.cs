@@ -36,8 +36,8 @@ internal static class Programado {
             try { System.IO.File.AppendAllText(Rutas.BitacoraOrquestador, $"{DateTime.Now:s} error: {ex.GetType().Name}: {ex.Message}\r\n"); } catch { }
             codigo = 50;
         }
-        // 15 = corrida abortada: no hay alertas, avisos ni latido.
-        if (codigo == 15) return codigo;
+        // Corrida abortada: no hay alertas, avisos ni latido.
+        if (codigo == Orquestador.CodigoYaCorre) return codigo;
         // Alertas nuevas, si las hay.
         try {
             var alertas = Alertas.Nuevas(Alertas.Calcular());
