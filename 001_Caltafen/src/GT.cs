@@ -46,11 +46,12 @@ namespace Caltafen
 
             // The search order is the source folder, then the executable folder, then configured
             // paths. The list is static, so the source folder is put back in front on each call.
-            if (!string.IsNullOrWhiteSpace(Path.GetDirectoryName(srcFile)))
+            string srcDir = Path.GetDirectoryName(srcFile);
+            if (!string.IsNullOrWhiteSpace(srcDir))
             {
-                string[] others = Document.Paths.Where(p => p != Path.GetDirectoryName(srcFile)).ToArray();
+                string[] others = Document.Paths.Where(p => p != srcDir).ToArray();
                 Document.Paths.Clear();
-                Document.Paths.Add(Path.GetDirectoryName(srcFile));
+                Document.Paths.Add(srcDir);
                 Document.Paths.UnionWith(others);
             }
 

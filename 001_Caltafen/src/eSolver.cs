@@ -459,15 +459,6 @@ namespace Caltafen
                     else
                     {
                         der = asignar(E[idx]);
-                        // Inside a recursive call, a next operator that binds no tighter than the
-                        // caller's means this call must return after applying the current
-                        // operator, leaving idx on the right operand. The caller's idx + 1 then
-                        // moves past it.
-                        if (prioridadSiguiente <= pisoRec && rec)
-                        {
-                            ar = operacion(izq, der, sm);
-                            break;
-                        }
                     }
                 }
                 else
@@ -488,6 +479,9 @@ namespace Caltafen
                 {
                     return ar;
                 }
+                // Inside a recursive call, a next operator that binds no tighter than the
+                // caller's means this call must return after applying the current operator,
+                // leaving idx on the right operand. The caller's idx + 1 then moves past it.
                 if (rec && idx + 1 <= E.Count - 1 && prioridadop(((Symbol)E[idx + 1]).SymbolString) <= pisoRec)
                 {
                     break;
