@@ -112,6 +112,7 @@ namespace Caltafen
 		 {
 			 UsarEscapeEstiloC = UsarEscapeEstiloC,
 			 UsarSimpleYDobleComilla = UsarSimpleYDobleComilla,
+			 ExcluirComentariosTipoC = ExcluirComentariosTipoC,
 			 TratarFinLineaComoToken = TratarFinLineaComoToken,
 			 TokenFinLinea = TokenFinLinea,
 		 }.Tokens();

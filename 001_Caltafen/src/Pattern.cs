@@ -125,6 +125,13 @@ namespace Caltafen
       int countCorch = 0;
       for (int j = current; j < l.Count; j++)
       {
+        // Counts are checked before updating for this token, so ")" as terminator matches only
+        // outside the expression's own nesting, e.g. "f(a))" with ")" stops at the second ")".
+        if (l[j].Token == terminator && (countPar + countCorch) <= 0 && (!string.IsNullOrWhiteSpace(terminator)))
+        {
+          i = j - 1;
+          return str;
+        }
         if (l[j].Token == "(")
         {
           countPar++;
@@ -140,13 +147,6 @@ namespace Caltafen
         if (l[j].Token == "]")
         {
           countCorch--;
-        }
-        // Counts are checked after updating for this token, so ")" as terminator matches only once
-        // the nesting it closes is balanced, e.g. "f(a))" with ")" stops at the second ")".
-        if (l[j].Token == terminator && (countPar + countCorch) <= 0 && (!string.IsNullOrWhiteSpace(terminator)))
-        {
-          i = j - 1;
-          return str;
         }
         if (l[j].Type == TypeOfTokens.Cadena)
         {

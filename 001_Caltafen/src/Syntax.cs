@@ -776,7 +776,10 @@ namespace Caltafen
         {
             int start = idx;
             int ini = 0;
-            List<TokenNode> l = quitarEOL(entreSimbolos(Tokens, idx, out start, new TokenNode("(", TypeOfTokens.Operador), new TokenNode(")", TypeOfTokens.Operador)));
+            List<TokenNode> conEOL = entreSimbolos(Tokens, idx, out start, new TokenNode("(", TypeOfTokens.Operador), new TokenNode(")", TypeOfTokens.Operador));
+            List<TokenNode> l = quitarEOL(conEOL);
+            // The cursor jumps over the list, so its line breaks are counted here.
+            _LineNumber += conEOL.Count - l.Count;
             if (l.Count < 1)
             {
                 idx = start;
@@ -1019,7 +1022,9 @@ namespace Caltafen
                             idx = i;
                             if (valoresDefault != null)
                             {
-                                agregarValoresDefault(def, valoresDefault);
+                                var sinEOL = quitarEOL(valoresDefault);
+                                _LineNumber += valoresDefault.Count - sinEOL.Count;
+                                agregarValoresDefault(def, sinEOL);
                             }
                         }
                     }

@@ -56,6 +56,10 @@ public class CaltafenTests
         Assert.Contains(Xml, File.ReadAllText(Path.Combine(d, "out", "t1.xml")));
         Assert.Contains("Output: out/t1.xml", File.ReadAllText(Path.Combine(d, "logs", "t1.log")));
         Assert.Equal("", Run(d, "a.dkl", "-ninja"));
+        // A pattern's expression keeps its own parentheses; a def's defaults may span lines.
+        d = Dir("p.dkl", "#def let \"dkli-let\"\n#pattern let \"poner '$var' ( 'expression' )\"\n" +
+            "#def fila (a, b) \"fila\" (a=\"1\"\n  b=\"2\")\nr {\n#!\n  poner x ((1 + 2) * 3)\n#$\n  fila(\"#<x>\")\n}\n");
+        Assert.Contains("<r ><fila a = \"9\" b = \"2\" /></r>", Run(d, "p.dkl", "-hide-log"));
     }
 
     [Fact]
@@ -129,13 +133,16 @@ public class CaltafenTests
         var data = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["n"] = 1, ["cmd"] = "" };
         Assert.Contains("<salida r = \"3\" />", Program.RunCode(Functions, "context", data));
         Assert.Contains("<v x = \"1\" />", Program.RunCode(Defs + "r {\n#!\n  let x = 1 < 2 * 3 + 4\n#$\n  v(x=\"#<x>\") {}\n}\n", "", null));
+        Assert.Equal(3m, new Engine("1 + /* dos */ 2") { ExcluirComentariosTipoC = true }.EVal().NumericValue);
     }
 
     [Fact]
     public void Errors_ReachTheCallerOrTheConsole()
     {
-        string d = Dir("bad.dkl", "x {\n", "f.dkl", Functions, "m.dkl", "#include \"falta.dkl\"\nr {}\n");
+        string d = Dir("bad.dkl", "x {\n", "f.dkl", Functions, "m.dkl", "#include \"falta.dkl\"\nr {}\n",
+            "l.dkl", "#def fila (a) \"fila\" (a=\"1\"\n  b=\"2\")\nr {\n  f(x=\"1\"\n    y=\"2\")\n  b ( ) )\n}\n");
         Assert.Contains("{110} Error de sintaxis", Run(d, "bad.dkl", "-hide-log"));
+        Assert.Contains("[Ln= 6]", Run(d, "l.dkl", "-hide-log"));
         Assert.Equal("", Run(d, "bad.dkl", "-hide-log", "-hide-critical"));
         Assert.Contains("No se puede encontrar el archivo falta.dkl", Run(d, "m.dkl", "-hide-log"));
         var ex = Assert.Throws<DKLException>(() => Program.Run(Path.Combine(d, "f.dkl"), "context", new Dictionary<string, object>()));
