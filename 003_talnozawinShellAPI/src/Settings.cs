@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using talnoza.Login.WinForms;
@@ -16,13 +17,35 @@ namespace talnoza.winShellAPI
             {
                 using (Stream fstream = File.OpenRead(file))
                 {
-                    BinaryFormatter bformatter = new BinaryFormatter();
+                    BinaryFormatter bformatter = new BinaryFormatter { Binder = new SettingsBinder() };
                     return (Settings)bformatter.Deserialize(fstream);
                 }
             }
             catch (Exception ex)
             {
                 throw new Exception("Error al cargar la configuración desde archivo. [" + ex.Message + "]");
+            }
+        }
+
+        /// <summary>
+        /// Only the types that a saved Settings holds, and the delegates of its ActiveChanged events,
+        /// are read from the file; any other type is refused.
+        /// </summary>
+        sealed class SettingsBinder : SerializationBinder
+        {
+            static readonly Type[] allowed = { typeof(Settings), typeof(SettingsGroup), typeof(cTalnozaProfile), typeof(cAutoUpdates),
+                typeof(profileInfo), typeof(List<profileInfo>), typeof(Credential), typeof(List<Credential>) };
+            static readonly string[] delegateHolders = { "System.DelegateSerializationHolder",
+                "System.DelegateSerializationHolder+DelegateEntry", "System.Reflection.MemberInfoSerializationHolder" };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type t in allowed)
+                {
+                    if (t.FullName == typeName) return t;
+                }
+                if (Array.IndexOf(delegateHolders, typeName) >= 0) return typeof(object).Assembly.GetType(typeName);
+                throw new SerializationException("Tipo no admitido en la configuración: " + typeName);
             }
         }
 

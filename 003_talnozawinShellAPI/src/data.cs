@@ -142,7 +142,11 @@ namespace talnoza.winShellAPI
                         // inserted".
                         if(ev.Cancel) return null;
 
-                        var res=Exec(this.InvokerInfo.InsertService,r);
+                        object res;
+                        // A failed or null response is shown, as Update and Delete do, and nothing is
+                        // inserted.
+                        try { res=Exec(this.InvokerInfo.InsertService,r); }
+                        catch (Exception ex) { MessageBox.Show(ex.Message); return null; }
                         IRecord rr=null;
                         // Only a Record result is returned; any other result gives null to
                         // AfterInsert and to the caller even though the service call succeeded.
@@ -289,9 +293,8 @@ namespace talnoza.winShellAPI
             // returns null.
             while (frm.ShowDialog() == DialogResult.OK)
             {
-                // Handler exceptions here are swallowed, so a failing BeforeInsert or BeforeUpdate
-                // does not block the save; only setting Cancel stops it, and then the method
-                // returns null without saving.
+                // A failing BeforeInsert or BeforeUpdate shows its message and reopens the dialog
+                // without saving, as a failed save does; setting Cancel returns null without saving.
                 try
                 {
                     if (BeforeInsert != null && isInsert) 
@@ -319,14 +322,16 @@ namespace talnoza.winShellAPI
                         if (ev.Cancel) return null;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message);
+                    continue;
                 }
 
                 try 
                 {
                     #region Exec/Update
-                    if(this.InvokerInfo!=null)
+                    if(this.InvokerInfo!=null && this.InvokerInfo.UpdateMode!=CRUDDefaultActionMode.UseDefaultAction)
                     {
                         switch(this.InvokerInfo.UpdateMode)
                         {
@@ -336,9 +341,6 @@ namespace talnoza.winShellAPI
                                 // result leaves frm.Record as the dialog returned it.
                                 if(res is Record) frm.Record=(IRecord)res;
                                 break;
-                            case CRUDDefaultActionMode.UseDefaultAction:
-                                this.ServiceProvider.Put(frm.Record.ToEntity(EntityName));
-                                break;
                             // A disabled update returns null after the user pressed OK, so callers
                             // treat it like a cancel and do not refresh.
                             case CRUDDefaultActionMode.DisableAction:
@@ -347,8 +349,9 @@ namespace talnoza.winShellAPI
                     }
                     else
                     {
-                        // Without InvokerInfo the entity is saved and its system fields are copied
-                        // back, so a new record leaves here with the sys_pk assigned by the save.
+                        // Without InvokerInfo, or with the default update mode, the entity is saved
+                        // and its system fields are copied back, so a new record leaves here with
+                        // the sys_pk assigned by the save.
                         var ee=frm.Record.ToEntity(EntityName);
 
                         this.ServiceProvider.Put(ee);

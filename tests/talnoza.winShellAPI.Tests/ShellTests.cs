@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using talnoza.API.DB;
 using talnoza.Login.WinForms;
@@ -12,6 +14,14 @@ using Xunit;
 
 namespace talnoza.Tests
 {
+    /// <summary>Tipo ajeno a la configuración: anota si alguien lo reconstruyó.</summary>
+    [Serializable]
+    public class Sonda
+    {
+        public static bool Leida;
+        [OnDeserialized] void Leer(StreamingContext c) { Leida = true; }
+    }
+
     public class ShellTests
     {
         static ToolStripItem Item(ToolStrip s, string name)
@@ -154,6 +164,37 @@ namespace talnoza.Tests
             }
         }
 
+        // S2: un alta con el modo predeterminado regresa la clave asignada; un BeforeInsert que falla muestra
+        // su mensaje y vuelve al diálogo sin guardar; un servicio de alta propio que falla se informa.
+        [Fact]
+        public void Insert_returns_the_new_key_and_reports_handler_and_service_errors()
+        {
+            using (Entorno e = new Entorno())
+            {
+                CRUDHandler<Cliente, ClienteDialog> h = new CRUDHandler<Cliente, ClienteDialog>(e.Sesion(), "cliente") { InvokerInfo = new CRUDInvokerInfo() };
+                int avisado = 0;
+                h.BeforeInsert += (o, ev) => { if (Convert.ToString(ev.CurrentRecord["nombre"]) == "") throw new Exception("Falta el nombre"); };
+                h.AfterInsert += (o, ev) => avisado = ev.sys_pk;
+                IRecord r = Ui.Run(() => h.Insert(), () =>
+                {
+                    Form dlg = Ui.WaitForm("ClienteDialog");
+                    Ui.Post(dlg, () => ((Button)Ui.Find(dlg, "ok")).PerformClick());
+                    Assert.Contains("Falta el nombre", Ui.DismissMessage());
+                    dlg = Ui.WaitForm("ClienteDialog");
+                    Ui.Do(dlg, () => Ui.Find(dlg, "nombre").Text = "Mercería Hilos");
+                    Ui.Post(dlg, () => ((Button)Ui.Find(dlg, "ok")).PerformClick());
+                });
+                int pk = Convert.ToInt32(e.Valor("SELECT sys_pk FROM cliente WHERE nombre='Mercería Hilos'"));
+                Assert.Equal(pk, Convert.ToInt32(r["sys_pk"]));
+                Assert.Equal(pk, avisado);
+                Assert.Equal(4L, Convert.ToInt64(e.Valor("SELECT COUNT(*) FROM cliente")));
+
+                h = new CRUDHandler<Cliente, ClienteDialog>(e.Sesion(), "cliente") { InvokerInfo = new CRUDInvokerInfo {
+                    InsertMode = CRUDDefaultActionMode.UseCustomAction, InsertService = new ServiceInvokerWithRecord { Name = "ejemplo.cliente.noexiste" } } };
+                Assert.Null(Ui.Run(() => h.Insert(), () => Assert.Contains("no existe", Ui.DismissMessage())));
+            }
+        }
+
         // S3: árbol y rejilla llenos desde el servicio con parámetros fijos; el grupo elegido filtra la rejilla.
         [Fact]
         public void Tree_and_grid_fill_from_service_with_fixed_parameters()
@@ -218,6 +259,11 @@ namespace talnoza.Tests
             Assert.Same(p, l.UseTalnozaProfile.selectProfile("abc"));
             Exception ex = Assert.Throws<Exception>(() => Settings.LoadFromFile(file));
             Assert.StartsWith("Error al cargar la configuración desde archivo", ex.Message);
+            // Un archivo con otro tipo se rechaza sin reconstruirlo.
+            using (Stream f = File.Create(file)) new BinaryFormatter().Serialize(f, new Sonda());
+            Assert.Throws<Exception>(() => Settings.LoadFromFile(file));
+            File.Delete(file);
+            Assert.False(Sonda.Leida);
         }
 
         // S6: la contraseña cifrada se descifra; el JSON regresa como diccionario con la fecha.
