@@ -744,7 +744,8 @@ namespace Caltafen
         }
 
         /// <summary>
-        /// Quita los tokens de salto de línea de una lista
+        /// Quita los tokens de salto de línea de una lista. El cursor salta la lista entera, por lo
+        /// que aquí se cuentan sus líneas.
         /// </summary>
         /// <param name="l"></param>
         /// <returns></returns>
@@ -754,7 +755,10 @@ namespace Caltafen
             foreach (var item in l)
             {
                 if (item.Type == TypeOfTokens.Operador && item.Token == EOL)
+                {
+                    this._LineNumber++;
                     continue;
+                }
                 ret.Add(item);
             }
             return ret;
@@ -776,10 +780,7 @@ namespace Caltafen
         {
             int start = idx;
             int ini = 0;
-            List<TokenNode> conEOL = entreSimbolos(Tokens, idx, out start, new TokenNode("(", TypeOfTokens.Operador), new TokenNode(")", TypeOfTokens.Operador));
-            List<TokenNode> l = quitarEOL(conEOL);
-            // The cursor jumps over the list, so its line breaks are counted here.
-            _LineNumber += conEOL.Count - l.Count;
+            List<TokenNode> l = quitarEOL(entreSimbolos(Tokens, idx, out start, new TokenNode("(", TypeOfTokens.Operador), new TokenNode(")", TypeOfTokens.Operador)));
             if (l.Count < 1)
             {
                 idx = start;
@@ -1022,9 +1023,7 @@ namespace Caltafen
                             idx = i;
                             if (valoresDefault != null)
                             {
-                                var sinEOL = quitarEOL(valoresDefault);
-                                _LineNumber += valoresDefault.Count - sinEOL.Count;
-                                agregarValoresDefault(def, sinEOL);
+                                agregarValoresDefault(def, quitarEOL(valoresDefault));
                             }
                         }
                     }
